@@ -1,0 +1,40 @@
+using System;
+using Kingdee.BOS;
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.IBPM.App.Core.Common;
+using Kingdee.BOS.IBPM.App.Core.Utils;
+using Kingdee.BOS.IBPM.Engine;
+using Kingdee.BOS.IBPM.Model.Designer;
+using Kingdee.BOS.IBPM.ServiceHandler;
+using Kingdee.BOS.IBPM.StateMachine;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.Orm;
+using Kingdee.BOS.Util;
+using Kingdee.BOS.IBPM.ServiceHandler.AppService;
+using Kingdee.BOS.IBPM.App.Core.Utils.TrackHelper;
+using Kingdee.BOS.Contracts.Environment;
+using Kingdee.BOS.BusinessEntity.BusinessFlow;
+using Kingdee.BOS.IBPM.App.Core.Runtime;
+using Kingdee.BOS.IBPM.Model.Runtime;
+using Kingdee.BOS.KDThread;
+using Kingdee.BOS.Log.TraceLog;
+using Kingdee.BOS.WebApi.FormService;
+using Kingdee.BOS.IBPM.RuntimeEntity;
+
+namespace Kingdee.BOS.IBPM.App.Core.Engine
+{
+    /// <summary>
+    /// 普通的步骤动作
+    /// </summary>
+    public class StepAction : StepActionBase
+    {
+        public StepAction(OperateOption context, ActionEntryModel action) : base(context, action)
+        {
+        }
+
+        public override IConditionExecutor CreateConditionExecutor()
+        {
+            return new ConditionExecutor(this.OperateContext, this.Action);
+        }
+    }
+}

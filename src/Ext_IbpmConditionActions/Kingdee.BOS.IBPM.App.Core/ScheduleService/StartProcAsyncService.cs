@@ -1,0 +1,56 @@
+using System.Text;
+using Kingdee.BOS.App.Core.ScheduleService;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.App;
+using Kingdee.BOS.Contracts.Log.TraceLog;
+using Kingdee.BOS.IBPM.Contracts;
+using Kingdee.BOS.IBPM.Contracts.Log;
+using Kingdee.BOS.IBPM.Contracts.Log.DTO;
+using Kingdee.BOS.IBPM.Contracts.Log.TraceLog;
+using Kingdee.BOS.IBPM.Model.Designer;
+using Kingdee.BOS.IBPM.Model.Export;
+using Kingdee.BOS.IBPM.Model.Runtime;
+using Kingdee.BOS.Log.TraceLog;
+using Kingdee.BOS.Util;
+using Kingdee.BOS.Log;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.IBPM.App.Core.DataService;
+using Kingdee.BOS.Serialization;
+using Kingdee.BOS.IBPM.Model;
+using Kingdee.BOS.Resource;
+using Kingdee.BOS.Contracts.Log;
+using Kingdee.BOS.IBPM.App.Core.ConfigTool;
+using Kingdee.BOS.BusinessEntity.BusinessFlow;
+using Kingdee.BOS.IBPM.RuntimeEntity;
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.Contracts.Environment;
+using Kingdee.BOS.IBPM.App.Core.Engine;
+using Kingdee.BOS.IBPM.App.Core.Utils;
+using Newtonsoft.Json;
+
+namespace Kingdee.BOS.IBPM.App.Core.AsyncService
+{
+    class StartProcAsyncService : IAsyncService
+    {
+        public void Excute(Context ctx, object arg)
+        {
+            var engine = new FlowEngine();
+            engine.Start(ctx, (ProcessInstance)arg);
+        }
+
+
+        public string GetDataInfo(object arg)
+        {
+            var obj = arg as WakeupEngineArgs;
+            var sb = new StringBuilder();
+            sb.AppendFormat(ResManager.LoadKDString("节点实例Id:{0}", "002525030023202", SubSystemType.WORKFLOW), obj.ActInstId);
+            sb.Append(" \r\n");
+            foreach (var item in obj.Variables)
+            {
+                sb.AppendFormat(ResManager.LoadKDString("变量名:{0}, 值:{1}", "002525030023199", SubSystemType.WORKFLOW), item.Key, item.Value);
+                sb.Append(" \r\n");
+            }
+            return sb.ToString();
+        }
+    }
+}
