@@ -2,7 +2,6 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Validation;
 using System.ComponentModel;
-using Kingdee.BOS.Core.Bill.PlugIn;
 
 namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
 {

@@ -53,7 +53,7 @@ namespace Kingdee.BOS
     }
 
     /// <summary>
-    /// 宿主配置：数据中心文件、元数据目录、插件程序集、邮件与短信目录。
+    /// 宿主配置：数据中心文件、元数据目录、插件程序集、安装脚本。
     /// </summary>
     public static class KDConfiguration
     {

@@ -55,7 +55,7 @@ namespace Kingdee.BOS.App.Data
     public static class DBUtils
     {
         private static readonly Regex TopRegex = new Regex(@"^\s*SELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
-        private static readonly Regex ParamRegex = new Regex(@"@(\w+)");
+        private static readonly Regex ParamRegex = new Regex(@"'(?:[^']|'')*'|@(\w+)");
 
         public static SqliteConnection OpenConnection(Context ctx)
         {
@@ -84,7 +84,7 @@ namespace Kingdee.BOS.App.Data
             {
                 sql = "SELECT " + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             }
-            sql = ParamRegex.Replace(sql, m => "@" + m.Groups[1].Value.ToUpperInvariant());
+            sql = ParamRegex.Replace(sql, m => m.Groups[1].Success ? "@" + m.Groups[1].Value.ToUpperInvariant() : m.Value);
             SqliteCommand cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             if (paras != null)

@@ -65,7 +65,7 @@ namespace Kingdee.BOS
     /// <summary>
     /// 按上下文取服务
     /// </summary>
-    public static class ServiceFactory
+    public static partial class ServiceFactory
     {
         public static T GetService<T>(Context ctx) where T : class
         {
@@ -283,6 +283,8 @@ namespace Kingdee.BOS.App.Core
                 }
                 tran.Commit();
             }
+            // 下推生成的目标单第一次保存时写入源单→目标单关联
+            ConvertLinkStore.OnSaved(ctx, dataEntities);
         }
 
         private static void SaveObject(SqliteConnection conn, DynamicObject obj, object parentId, int seq)

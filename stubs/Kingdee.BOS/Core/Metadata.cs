@@ -499,7 +499,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
 
         public string GetDisplayName(Context ctx, DynamicObject flexValue, BaseDataField baseDataField, DynamicObject baseDataValue, EnumDisplayNameSpecies species)
         {
-            return flexValue == null ? string.Empty : Convert.ToString(flexValue.DynamicObjectType.Properties.ContainsKey("Name") ? flexValue["Name"] : flexValue[0]);
+            return flexValue == null ? string.Empty : System.Convert.ToString(flexValue.DynamicObjectType.Properties.ContainsKey("Name") ? flexValue["Name"] : flexValue[0]);
         }
     }
 }
@@ -533,7 +533,7 @@ namespace Kingdee.BOS.Core.Metadata.ControlElement
         /// </summary>
         public virtual string FormatListCellValue(object value, object format, IDataRow row)
         {
-            return Convert.ToString(value);
+            return System.Convert.ToString(value);
         }
     }
 
@@ -545,7 +545,7 @@ namespace Kingdee.BOS.Core.Metadata.ControlElement
             {
                 return string.Empty;
             }
-            return Convert.ToDateTime(value).ToString("yyyy-MM-dd");
+            return System.Convert.ToDateTime(value).ToString("yyyy-MM-dd");
         }
     }
 
@@ -557,7 +557,7 @@ namespace Kingdee.BOS.Core.Metadata.ControlElement
     {
         public override string FormatListCellValue(object value, object format, IDataRow row)
         {
-            return value == null ? string.Empty : Convert.ToDecimal(value).ToString("0.##########");
+            return value == null ? string.Empty : System.Convert.ToDecimal(value).ToString("0.##########");
         }
     }
 
@@ -565,7 +565,7 @@ namespace Kingdee.BOS.Core.Metadata.ControlElement
     {
         public override string FormatListCellValue(object value, object format, IDataRow row)
         {
-            string key = Convert.ToString(value);
+            string key = System.Convert.ToString(value);
             ComboField combo = Field as ComboField;
             return combo != null && key != null && combo.Items.TryGetValue(key, out string caption) ? caption : key;
         }

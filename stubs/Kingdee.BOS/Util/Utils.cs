@@ -162,53 +162,6 @@ namespace Kingdee.BOS.Util
         }
     }
 
-    /// <summary>
-    /// 按“类全名,程序集”取类型（插件类）
-    /// </summary>
-    public static class TypesContainer
-    {
-        private static readonly ConcurrentDictionary<string, Type> Types = new ConcurrentDictionary<string, Type>();
-
-        public static Type GetOrRegister(string className)
-        {
-            if (string.IsNullOrWhiteSpace(className))
-            {
-                return null;
-            }
-            return Types.GetOrAdd(className.Trim(), Resolve);
-        }
-
-        private static Type Resolve(string className)
-        {
-            Type type = Type.GetType(className, false);
-            if (type != null)
-            {
-                return type;
-            }
-            string[] parts = className.Split(',');
-            string typeName = parts[0].Trim();
-            if (parts.Length > 1)
-            {
-                try
-                {
-                    Assembly asm = Assembly.Load(new AssemblyName(parts[1].Trim()));
-                    type = asm.GetType(typeName, false);
-                }
-                catch (Exception)
-                {
-                    type = null;
-                }
-            }
-            return type ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
-        }
-
-        public static T CreateInstance<T>(string className) where T : class
-        {
-            Type type = GetOrRegister(className);
-            return type == null ? null : Activator.CreateInstance(type) as T;
-        }
-    }
-
     public static class PathUtils
     {
         public static string GetPhysicalPath(string path)
@@ -317,6 +270,56 @@ namespace Kingdee.BOS.Orm.DataEntity
         public static bool Contains(DynamicObject obj, string propertyName)
         {
             return obj != null && obj.DynamicObjectType.Properties.ContainsKey(propertyName);
+        }
+    }
+}
+
+namespace Kingdee.BOS
+{
+    /// <summary>
+    /// 按“类全名,程序集”取类型（插件类）
+    /// </summary>
+    public static class TypesContainer
+    {
+        private static readonly ConcurrentDictionary<string, Type> Types = new ConcurrentDictionary<string, Type>();
+
+        public static Type GetOrRegister(string className)
+        {
+            if (string.IsNullOrWhiteSpace(className))
+            {
+                return null;
+            }
+            return Types.GetOrAdd(className.Trim(), Resolve);
+        }
+
+        private static Type Resolve(string className)
+        {
+            Type type = Type.GetType(className, false);
+            if (type != null)
+            {
+                return type;
+            }
+            string[] parts = className.Split(',');
+            string typeName = parts[0].Trim();
+            if (parts.Length > 1)
+            {
+                try
+                {
+                    Assembly asm = Assembly.Load(new AssemblyName(parts[1].Trim()));
+                    type = asm.GetType(typeName, false);
+                }
+                catch (Exception)
+                {
+                    type = null;
+                }
+            }
+            return type ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
+        }
+
+        public static T CreateInstance<T>(string className) where T : class
+        {
+            Type type = GetOrRegister(className);
+            return type == null ? null : Activator.CreateInstance(type) as T;
         }
     }
 }

@@ -35,7 +35,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
             var lstPolling = DBUtils.ExecuteDynamicObject(ctx, sql);
             if (lstPolling.IsEmpty())
             {
-                sql = @"UPDATE T_BAS_SCHEDULEINFO SET FSTATUS='1' WHERE FSCHEDULEID='61429a6325ca8e' AND EXISTS(SELECT 1 FROM T_IBPM_POLLING)";
+                sql = @"UPDATE T_BAS_SCHEDULEINFO SET FSTATUS='1' WHERE FSCHEDULEID='61429a6325ca8e' AND NOT EXISTS(SELECT 1 FROM T_IBPM_POLLING)";
                 DBUtils.Execute(ctx, sql);
                 return;
             }

@@ -17,19 +17,11 @@ using Kingdee.BOS.Core.BusinessFlow.ServiceArgs;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.Condition;
-using Kingdee.BOS.Workflow.Model;
-using Kingdee.BOS.Workflow.Enumeration;
 using Kingdee.BOS.Scripting;
-using Kingdee.BOS.Metadata.DataEntity.Operation;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.JSON;
-using Kingdee.BOS.Metadata.DataEntity.OperationResult;
 using Kingdee.BOS.IBPM.App.Core.Common;
-using Kingdee.BOS.IBPM.Contracts.Hooks.FlowEntity;
-using Kingdee.BOS.IBPM.StateMachine;
-using Kingdee.BOS.Metadata.EntityElement;
-using Kingdee.BOS.IBPM.App.Core.DataService;
 
 namespace Kingdee.BOS.IBPM.App.Core.Engine
 {

@@ -6,20 +6,14 @@ using Kingdee.BOS.IBPM.App.Core.Utils;
 using Kingdee.BOS.IBPM.Engine;
 using Kingdee.BOS.IBPM.Model.Designer;
 using Kingdee.BOS.IBPM.ServiceHandler;
-using Kingdee.BOS.IBPM.StateMachine;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.IBPM.ServiceHandler.AppService;
-using Kingdee.BOS.IBPM.App.Core.Utils.TrackHelper;
-using Kingdee.BOS.Contracts.Environment;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.IBPM.App.Core.Runtime;
 using Kingdee.BOS.IBPM.Model.Runtime;
 using Kingdee.BOS.KDThread;
-using Kingdee.BOS.Log.TraceLog;
 using Kingdee.BOS.WebApi.FormService;
-using Kingdee.BOS.IBPM.RuntimeEntity;
 
 namespace Kingdee.BOS.IBPM.App.Core.Engine
 {

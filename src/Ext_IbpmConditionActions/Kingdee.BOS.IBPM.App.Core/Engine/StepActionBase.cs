@@ -8,27 +8,19 @@ using Kingdee.BOS.IBPM.App.Core.Utils;
 using Kingdee.BOS.IBPM.Engine;
 using Kingdee.BOS.IBPM.Model.Designer;
 using Kingdee.BOS.IBPM.ServiceHandler;
-using Kingdee.BOS.IBPM.StateMachine;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.IBPM.ServiceHandler.AppService;
-using Kingdee.BOS.IBPM.App.Core.Utils.TrackHelper;
 using Kingdee.BOS.IBPM.Model.Runtime;
-using Kingdee.BOS.IBPM.RuntimeEntity;
 using Kingdee.BOS.IBPM.App.Core.Runtime;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.KDThread;
-using Kingdee.BOS.Log.TraceLog;
 using Kingdee.BOS.WebApi.FormService;
 using Kingdee.BOS.IBPM.Model;
-using Kingdee.BOS.App.Core.ScheduleBackgroundService;
 using Kingdee.BOS.App.Core.ScheduleService;
-using Kingdee.BOS.App.Core.ScheduleService.ScheduleServiceHelper;
-using Kingdee.BOS.App.ScheduleService.ScheduleServiceHelper;
 
 namespace Kingdee.BOS.IBPM.App.Core.Engine
 {

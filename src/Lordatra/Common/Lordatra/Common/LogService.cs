@@ -1,6 +1,5 @@
 using Kingdee.BOS.App;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.BusinessFlow.Element;
 using Kingdee.BOS.IBPM.Contracts;
 using Kingdee.BOS.IBPM.Model;
 using Kingdee.BOS.IBPM.Model.Element;

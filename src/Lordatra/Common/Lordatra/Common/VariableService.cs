@@ -1,13 +1,11 @@
 using Kingdee.BOS.App.Core;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.BusinessFlow.FlowDesignerService;
 using Kingdee.BOS.IBPM.Contracts;
 using Kingdee.BOS.IBPM.Model;
 using Kingdee.BOS.IBPM.Model.Element;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Core.Metadata.Expression.FuncDefine;
-using Kingdee.BOS.Core.Metadata.Expression.FuncDefine.ItemFuncReturnType;
 using System;
 using System.Collections.Generic;
 using System.Linq;

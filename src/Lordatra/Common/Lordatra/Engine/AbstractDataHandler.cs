@@ -9,27 +9,42 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
         public abstract void Run(Context ctx, ActInstContext actInstCtx);
     }
 
-    internal abstract class IdledDataHandler : AbstractDataHandler
+    internal class IdledDataHandler : AbstractDataHandler
     {
+        public override void Run(Context ctx, ActInstContext actInstCtx)
+        {
+        }
     }
 
-    internal abstract class SuspendDataHandler : AbstractDataHandler
+    internal class SuspendDataHandler : AbstractDataHandler
     {
+        public override void Run(Context ctx, ActInstContext actInstCtx)
+        {
+        }
     }
 
     internal abstract class FailureDataHandler : AbstractDataHandler
     {
     }
 
-    internal abstract class CompletedDataHandler : AbstractDataHandler
+    internal class CompletedDataHandler : AbstractDataHandler
     {
+        public override void Run(Context ctx, ActInstContext actInstCtx)
+        {
+        }
     }
 
-    internal abstract class TerminateDataHandler : AbstractDataHandler
+    internal class TerminateDataHandler : AbstractDataHandler
     {
+        public override void Run(Context ctx, ActInstContext actInstCtx)
+        {
+        }
     }
 
-    internal abstract class OtherDataHandler : AbstractDataHandler
+    internal class OtherDataHandler : AbstractDataHandler
     {
+        public override void Run(Context ctx, ActInstContext actInstCtx)
+        {
+        }
     }
 }

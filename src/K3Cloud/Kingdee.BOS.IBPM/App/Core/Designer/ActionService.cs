@@ -1,7 +1,6 @@
 using Kingdee.BOS.App;
-using Kingdee.BOS.App.Core.Utils;
+using Kingdee.BOS.IBPM.App.Core.Utils;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.BusinessEntity.OSS.Enums;
 using Kingdee.BOS.BusinessEntity.OSS.LogModel;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Contracts.OSS;
@@ -50,7 +49,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
             List<ActionModel> actions = new List<ActionModel>();
             foreach (DynamicObject template in templates)
             {
-                ActionModel action = new ActionModel();
+                ActionModel action = CreateFromTemplate(ctx, template);
                 action.Number = ObjectUtils.Object2String(template["Number"]);
                 action.Name = template["Name"] as LocaleValue;
                 action.Description = template["Description"] as LocaleValue;
@@ -61,7 +60,10 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 action.OperationName = template["OperationName"] as LocaleValue;
                 action.CreatorId = ctx.UserId;
                 action.ModifierId = ctx.UserId;
+                actions.Add(action);
             }
+            ServiceHelper.GetService<ISaveService>().Save(ctx, actions.Select(m => m.DataEntity).ToArray());
+            CacheUtil.ClearCache(ctx.GetAreaCacheKey(), "IBPM");
         }
 
         /// <summary>
@@ -96,6 +98,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
             {
                 models.Add(CreateEntryFromTemplate(ctx, actionEntry));
             }
+            models.ForEach(m => action.ActionEntry.Add(m));
             return action;
         }
 

@@ -6,7 +6,6 @@ using Kingdee.BOS.Condition;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.DependencyRules;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.IBPM.Model;
 using Kingdee.BOS.IBPM.Model.Designer;
 using Kingdee.BOS.IBPM.Model.Element;

@@ -1,7 +1,6 @@
 using System;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Core.ScheduleService;
-using Kingdee.BOS.Core.Schedules;
 using Kingdee.BOS.IBPM.App.Core.AsyncService;
 using Kingdee.BOS.IBPM.Model;
 using Kingdee.BOS.IBPM.Model.Runtime;
