@@ -43,5 +43,18 @@ namespace Kingdee.BOS.IBPM.Tests
         {
             return DBUtils.ExecuteScalar(ctx, sql, default(T), paras);
         }
+
+        /// <summary>
+        /// 查询，参数依次为 @A、@B、@C…
+        /// </summary>
+        public static Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection Query(Context ctx, string sql, params object[] values)
+        {
+            SqlParam[] paras = new SqlParam[values.Length];
+            for (int i = 0; i < values.Length; i++)
+            {
+                paras[i] = new SqlParam("@" + (char)('A' + i), KDDbType.String, values[i]);
+            }
+            return DBUtils.ExecuteDynamicObject(ctx, sql, paras);
+        }
     }
 }
