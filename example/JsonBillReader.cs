@@ -49,7 +49,8 @@ namespace Kingdee.BOS.IBPM.Example
                 }
                 else if (field != null)
                 {
-                    field.DynamicProperty.SetValue(obj, ((JValue)p.Value).Value);
+                    // 对象或数组的值存为它的 JSON 文本（如消息定义、服务参数）
+                    field.DynamicProperty.SetValue(obj, p.Value is JValue v ? v.Value : p.Value.ToString(Newtonsoft.Json.Formatting.None));
                 }
                 else if (entry != null && p.Value is JArray rows)
                 {

@@ -116,7 +116,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
             StringBuilder sbDynamicTextPart = new StringBuilder(1024);
             bool bIsDynamicRow = false;   // 是否为动态行
             int lineIdx = 0;              // 从第0行开始
-            int dynamicRowStartLineIdx = 1;   // 动态及开始行
+            int dynamicRowStartLineIdx = 0;   // 动态及开始行
             int staticRowStartLineIdx = 1;    // 静态行开始行
             foreach (string line in lineContents)
             {
@@ -149,7 +149,6 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
                     else     // 动态行开始
                     {
                         bIsDynamicRow = true;
-                        dynamicRowStartLineIdx = lineIdx;
                         var tupleResultWithStart = ParseDynamicText(billBiz, objParam.DynamicTextVars, sbDynamicTextPart.ToString());
 
                         string checkResult = CheckContentVars(tupleResultWithStart.Item1, tupleResultWithStart.Item2, dynamicRowStartLineIdx);
@@ -169,6 +168,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
                     }
 
                     sbDynamicTextPart.Clear();
+                    dynamicRowStartLineIdx = lineIdx;
                 }
                 else
                 {
