@@ -1,5 +1,6 @@
 // 平台替身（stand-in for the ERP platform）：上下文、宿主配置、异常与多语言文本。
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 
@@ -58,7 +59,7 @@ namespace Kingdee.BOS
     public static class KDConfiguration
     {
         /// <summary>数据中心标识 → SQLite 文件</summary>
-        public static Dictionary<string, string> DataCenters { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public static ConcurrentDictionary<string, string> DataCenters { get; } = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>表单元数据（每个表单一个 JSON 文件）所在目录</summary>
         public static List<string> MetadataFolders { get; } = new List<string>();

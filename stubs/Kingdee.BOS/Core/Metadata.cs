@@ -36,7 +36,12 @@ namespace Kingdee.BOS.Core.Metadata
     /// </summary>
     public partial class BusinessInfo
     {
+        // 所有表单共用一把锁：建类型时会递归取被引用表单的类型
+        private static readonly object TypeLock = new object();
+
         private DynamicObjectType _dynamicObjectType;
+
+        private DynamicObjectType _building;
 
         public List<Entity> Entrys { get; } = new List<Entity>();
 
@@ -102,12 +107,20 @@ namespace Kingdee.BOS.Core.Metadata
         /// </summary>
         public DynamicObjectType GetDynamicObjectType()
         {
-            if (_dynamicObjectType == null)
+            if (_dynamicObjectType != null)
             {
-                // 先登记类型再登记字段，引用自身的基础资料字段取到的是同一类型
+                return _dynamicObjectType;
+            }
+            lock (TypeLock)
+            {
+                if (_dynamicObjectType != null || _building != null)
+                {
+                    // 已建好，或同一线程在建（引用自身的基础资料字段取到的是同一类型）
+                    return _dynamicObjectType ?? _building;
+                }
                 Entity head = Entrys[0];
                 DynamicObjectType type = head.CreateDynamicObjectType(Form.Id);
-                _dynamicObjectType = type;
+                _building = type;
                 foreach (Entity entry in Entrys.Skip(1))
                 {
                     entry.CreateDynamicObjectType(entry.Key);
@@ -122,8 +135,10 @@ namespace Kingdee.BOS.Core.Metadata
                     entry.ParentEntity = sub == null ? head : GetEntity(sub.ParentEntityKey);
                     entry.ParentEntity.DynamicObjectType.RegisterCollectionProperty(entry.PropertyName, entry.DynamicObjectType);
                 }
+                _dynamicObjectType = type;
+                _building = null;
+                return type;
             }
-            return _dynamicObjectType;
         }
     }
 
