@@ -204,6 +204,9 @@ namespace Kingdee.BOS.IBPM.Tests
         [Theory]
         [InlineData("FCustomer == 'C7'", 0, true, "B")]
         [InlineData("FCustomer == 'C9'", 0, true, "A")]
+        [InlineData("FCustomer == 'C9'", 1, true, "B")]
+        [InlineData("FCustomer == 'C7'", 1, true, "A")]
+        [InlineData("FCustomer == 'C9'", 1, false, "A")]
         public void AConditionGroupRowOnTheLinkedDeliveryDecidesTheStep(string expression, int expected, bool push, string closeStatus)
         {
             Context ctx = TestHost.NewDataCenter();

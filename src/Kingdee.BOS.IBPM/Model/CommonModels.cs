@@ -162,11 +162,12 @@ namespace Kingdee.BOS.IBPM.Condition
         /// <summary>条件（IBPM_Condition）数据</summary>
         public DynamicObject ConditionData { get; set; }
 
+        /// <summary>该行是否成立（条件结果为期望值）</summary>
         public bool ConditionResult { get; set; }
     }
 
     /// <summary>
-    /// 条件分组逻辑解析：括号、条件结果是否等于期望值、逻辑组成表达式
+    /// 条件分组逻辑解析：括号、各行是否成立（条件结果是否为期望值）、逻辑组成表达式
     /// </summary>
     public class ConditionGroupLogicParse
     {
@@ -186,7 +187,7 @@ namespace Kingdee.BOS.IBPM.Condition
             {
                 ConditionGroupRow row = _rows[i];
                 sb.Append(row.LeftBracket).Append(' ');
-                sb.Append(row.ConditionResult == row.ValidateValue ? "True" : "False");
+                sb.Append(row.ConditionResult ? "True" : "False");
                 sb.Append(' ').Append(row.RightBracket);
                 if (i < _rows.Count - 1)
                 {

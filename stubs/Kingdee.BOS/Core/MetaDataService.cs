@@ -68,11 +68,6 @@ namespace Kingdee.BOS.App.Core
                 .Select(Path.GetFileNameWithoutExtension).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        public static void ClearCache()
-        {
-            Cache.Clear();
-        }
-
         private static string Str(JToken token, string name, string defaultValue = null)
         {
             JToken value = token[name];

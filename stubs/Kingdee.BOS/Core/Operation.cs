@@ -112,8 +112,6 @@ namespace Kingdee.BOS.Core.Validation
 
         public BusinessInfo BusinessInfo { get; set; }
 
-        public OperateOption Option { get; set; }
-
         public List<ValidationErrorInfo> Error()
         {
             return _errors;
@@ -351,7 +349,7 @@ namespace Kingdee.BOS.Core.DynamicForm.Operation
                 // 校验
                 AddValidatorsEventArgs addArgs = new AddValidatorsEventArgs();
                 plugIns.ForEach(p => p.OnAddValidators(addArgs));
-                ValidateContext vctx = new ValidateContext { BusinessInfo = info, Option = option };
+                ValidateContext vctx = new ValidateContext { BusinessInfo = info };
                 Field billNoField = info.GetBillNoField();
                 ExtendedDataEntity[] extended = dataEntities.Select((d, i) => new ExtendedDataEntity(d, i, 0)
                 {

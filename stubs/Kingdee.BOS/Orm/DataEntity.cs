@@ -463,11 +463,6 @@ namespace Kingdee.BOS.Orm
             return TryGetVariableValue(name, out T value) ? value : defaultValue;
         }
 
-        public bool ContainsVariable(string name)
-        {
-            return _variables.ContainsKey(name);
-        }
-
         public void SetIgnoreInteractionFlag(bool value)
         {
             SetVariableValue("IgnoreInteractionFlag", value);

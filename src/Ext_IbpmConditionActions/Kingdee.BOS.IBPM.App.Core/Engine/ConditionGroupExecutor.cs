@@ -173,7 +173,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
 
                         bool bResult = this.GetConditionResult(expContext, conditionRow);
 
-                        conditionRow.ConditionResult = bResult;
+                        conditionRow.ConditionResult = bResult == conditionRow.ValidateValue;
                     }
                     else
                     {
