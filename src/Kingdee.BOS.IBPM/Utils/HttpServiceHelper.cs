@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Log;
+using Kingdee.BOS.Resource;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -44,7 +45,7 @@ namespace Kingdee.BOS.IBPM.Utils
                 }
                 if (url.Length == 0)
                 {
-                    return ExceptionResult("URL为空！");
+                    return ExceptionResult(ResManager.LoadKDString("URL为空！", "00225941000021041", SubSystemType.IBPM));
                 }
                 List<KeyValuePair<string, string>> urlParams = ReadPairs(GetPara(paras, "UrlParams"), "UrlKey", "UrlValue");
                 List<KeyValuePair<string, string>> headParams = ReadPairs(GetPara(paras, "HeadParams"), "HeadKey", "HeadValue");
@@ -226,7 +227,7 @@ namespace Kingdee.BOS.IBPM.Utils
         {
             if (ex is TaskCanceledException && ex.InnerException is TimeoutException)
             {
-                return string.Format("请求超时（{0}秒）", (int)RequestTimeout.TotalSeconds);
+                return string.Format(ResManager.LoadKDString("请求超时（{0}秒）", "00225941000021042", SubSystemType.IBPM), (int)RequestTimeout.TotalSeconds);
             }
             if (ex.InnerException != null && ex.InnerException.Message != ex.Message)
             {
