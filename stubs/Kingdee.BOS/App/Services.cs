@@ -283,8 +283,6 @@ namespace Kingdee.BOS.App.Core
                 }
                 tran.Commit();
             }
-            // 下推生成的目标单第一次保存时写入源单→目标单关联
-            ConvertLinkStore.OnSaved(ctx, dataEntities);
         }
 
         private static void SaveObject(SqliteConnection conn, DynamicObject obj, object parentId, int seq)

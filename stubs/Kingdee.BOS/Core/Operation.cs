@@ -391,11 +391,12 @@ namespace Kingdee.BOS.Core.DynamicForm.Operation
                 result.SuccessDataEnity = passed;
                 foreach (DynamicObject obj in passed)
                 {
+                    string billNo = billNoField == null ? null : ObjectUtils.Object2String(billNoField.DynamicProperty.GetValue(obj));
                     result.OperateResult.Add(new OperateResult
                     {
                         PKValue = obj["Id"],
-                        Number = billNoField == null ? null : ObjectUtils.Object2String(billNoField.DynamicProperty.GetValue(obj)),
-                        Name = billNoField == null ? null : ObjectUtils.Object2String(billNoField.DynamicProperty.GetValue(obj)),
+                        Number = billNo,
+                        Name = billNo,
                         Message = string.Format("{0}成功", op.OperationName == null ? op.Operation : op.OperationName.ToString()),
                         SuccessStatus = true
                     });
@@ -456,6 +457,8 @@ namespace Kingdee.BOS.Core.DynamicForm.Operation
                 }
             }
             OrmStore.Save(ctx, objs);
+            // 下推生成的目标单第一次保存（含暂存）时写入源单→目标单关联
+            ConvertLinkStore.OnSaved(ctx, objs);
         }
 
         /// <summary>

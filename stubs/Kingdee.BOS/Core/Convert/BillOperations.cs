@@ -180,7 +180,7 @@ namespace Kingdee.BOS.WebApi.FormService
     public static class WebApiServiceCall
     {
         /// <summary>
-        /// 提交：data 为 {"Ids":"1,2"}（或 "Numbers":"编号1,编号2"），经操作管道执行“Submit”。
+        /// 提交：data 为 {"Ids":"1,2"}，经操作管道执行“Submit”。
         /// 返回 {"Result":{"ResponseStatus":{"IsSuccess","Errors":[{"Message"}],"SuccessEntitys":[{"Id","Number"}]}}}
         /// </summary>
         public static object Submit(Context ctx, string formId, string data)
@@ -197,18 +197,9 @@ namespace Kingdee.BOS.WebApi.FormService
                 JObject json = string.IsNullOrWhiteSpace(data) ? new JObject() : JObject.Parse(data);
                 List<object> ids = Split(Value(json, "Ids")).Cast<object>().ToList();
                 Kingdee.BOS.Core.Metadata.FieldElement.Field billNoField = info.GetBillNoField();
-                List<string> numbers = Split(Value(json, "Numbers"));
-                if (numbers.Count > 0 && billNoField != null)
-                {
-                    Kingdee.BOS.Core.Metadata.EntityElement.Entity head = info.Entrys[0];
-                    ids.AddRange(DBUtils.ExecuteDynamicObject(ctx,
-                        string.Format("SELECT {0} FROM {1} WHERE {2} IN ({3})", head.EntryPkFieldName, head.TableName, billNoField.FieldName,
-                            StringUtils.GetSqlWithCardinality(numbers.Count, "@NUMBERS", 2, false)),
-                        new SqlParam("@NUMBERS", KDDbType.StringArray, numbers.ToArray())).Select(r => r[0]));
-                }
                 if (ids.Count == 0)
                 {
-                    throw new KDException("BOS", "没有要提交的单据（Ids 或 Numbers）。");
+                    throw new KDException("BOS", "没有要提交的单据（Ids）。");
                 }
                 IOperationResult result = OperationPipeline.Run(ctx, info, "Submit", ids.ToArray(), OperateOption.Create());
                 status.IsSuccess = result.IsSuccess;

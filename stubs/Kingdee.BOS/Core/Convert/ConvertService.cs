@@ -402,7 +402,7 @@ namespace Kingdee.BOS.App.Core
         }
 
         /// <summary>
-        /// 实体保存后调用：写入其中下推生成的目标单的关联
+        /// 保存操作写入后调用：写入其中下推生成的目标单的关联
         /// </summary>
         public static void OnSaved(Context ctx, IEnumerable<DynamicObject> dataEntities)
         {
