@@ -74,19 +74,22 @@ namespace Kingdee.BOS.IBPM.Tests
         }
 
         [Theory]
-        [InlineData("Disable")]
-        [InlineData("Delete")]
-        public void APresetRecordIsRefused(string operation)
+        [InlineData("IBPM_Action", "Disable")]
+        [InlineData("IBPM_Action", "Delete")]
+        [InlineData("IBPM_Condition", "Delete")]
+        public void APresetRecordIsRefused(string formId, string operation)
         {
             Context ctx = TestHost.NewDataCenter();
-            string id = TestData.SaveOk(ctx, "IBPM_Action", ActionJson("SYS01", new { FServiceId = "InvokeOperation" }));
-            TestHost.Exec(ctx, "UPDATE T_IBPM_ACTION SET FSYSTEMPRESET='1'");
+            bool action = formId == "IBPM_Action";
+            string table = action ? "T_IBPM_ACTION" : "T_IBPM_CONDITION";
+            string id = TestData.SaveOk(ctx, formId, action ? ActionJson("SYS01", new { FServiceId = "InvokeOperation" }) : "{\"FNumber\":\"SYS01\"}");
+            TestHost.Exec(ctx, "UPDATE " + table + " SET FSYSTEMPRESET='1'");
 
-            IOperationResult result = TestData.Op(ctx, "IBPM_Action", operation, id);
+            IOperationResult result = TestData.Op(ctx, formId, operation, id);
 
             Assert.False(result.IsSuccess);
             Assert.Contains("操作失败：编码为SYS01的记录为系统预置。", Messages(result));
-            Assert.Equal("1", TestHost.Scalar<string>(ctx, "SELECT FBILLSTATUS FROM T_IBPM_ACTION"));
+            Assert.Equal(1L, TestHost.Scalar<long>(ctx, "SELECT COUNT(1) FROM " + table + (action ? " WHERE FBILLSTATUS='1'" : "")));
         }
     }
 }
