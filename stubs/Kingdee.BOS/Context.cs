@@ -50,7 +50,6 @@ namespace Kingdee.BOS
     public class OrganizationInfo
     {
         public long ID { get; set; }
-        public string Name { get; set; }
     }
 
     /// <summary>

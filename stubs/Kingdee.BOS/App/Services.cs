@@ -28,14 +28,6 @@ namespace Kingdee.BOS.App
             return (T)Services.GetOrAdd(typeof(T), Resolve);
         }
 
-        /// <summary>
-        /// 登记服务实现（宿主配置）
-        /// </summary>
-        public static void Register<T>(T service) where T : class
-        {
-            Services[typeof(T)] = service;
-        }
-
         private static object Resolve(Type serviceType)
         {
             List<Assembly> assemblies = new List<Assembly> { typeof(ServiceHelper).Assembly };
@@ -316,7 +308,8 @@ namespace Kingdee.BOS.App.Core
             {
                 values[type.ParentKeyAlias] = parentId;
             }
-            if (!string.IsNullOrEmpty(type.SeqAlias) && !values.ContainsKey(type.SeqAlias))
+            // 没有设置序号（0）的行取其位置
+            if (!string.IsNullOrEmpty(type.SeqAlias) && (!values.TryGetValue(type.SeqAlias, out object seqValue) || ObjectUtils.IsNullOrEmptyOrWhiteSpace(seqValue) || Convert.ToString(seqValue) == "0"))
             {
                 values[type.SeqAlias] = seq;
             }

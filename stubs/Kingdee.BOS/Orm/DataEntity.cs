@@ -111,19 +111,8 @@ namespace Kingdee.BOS.Orm.DataEntity
     {
         public DynamicObjectCollection(DynamicObjectType dt, object parent = null)
         {
-            DynamicCollectionItemPropertyType = dt;
             Parent = parent as DynamicObject;
         }
-
-        public DynamicObjectCollection(DynamicObjectType dt, IEnumerable<DynamicObject> items) : this(dt)
-        {
-            foreach (DynamicObject item in items)
-            {
-                Add(item);
-            }
-        }
-
-        public DynamicObjectType DynamicCollectionItemPropertyType { get; }
 
         public DynamicObject Parent { get; }
 
@@ -319,8 +308,6 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         }
 
         public DynamicObjectType ItemType { get; }
-
-        public DynamicObjectType DynamicCollectionItemPropertyType => ItemType;
 
         internal override object CreateDefault(DynamicObject owner)
         {

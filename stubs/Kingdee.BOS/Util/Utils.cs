@@ -1,6 +1,5 @@
 // 平台替身（stand-in for the ERP platform）：通用工具、类型容器、缓存。
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,11 +80,6 @@ namespace Kingdee.BOS.Util
         public static bool IsEmpty<T>(IEnumerable<T> list)
         {
             return list == null || !list.Any();
-        }
-
-        public static bool IsEmpty(IEnumerable list)
-        {
-            return list == null || !list.GetEnumerator().MoveNext();
         }
     }
 

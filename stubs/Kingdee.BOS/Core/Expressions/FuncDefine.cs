@@ -62,11 +62,6 @@ namespace Kingdee.BOS.Core.Metadata.Expression.FuncDefine
         {
             return _functions.TryGetValue(name, out define);
         }
-
-        public ICollection<string> FunctionNames
-        {
-            get { return _functions.Keys; }
-        }
     }
 }
 
