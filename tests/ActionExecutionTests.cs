@@ -76,10 +76,12 @@ namespace Kingdee.BOS.IBPM.Tests
         public void GetUserInfoReadsTheCreatorInACondition()
         {
             Context ctx = TestHost.NewDataCenter();
-            long condition = TestData.Condition(ctx, "IBPM_GetUserInfo(FCreatorId_Id).FName == 'administrator'");
+            // 创建人不是当前用户（administrator）
+            TestHost.Exec(ctx, "INSERT INTO T_SEC_USER(FUSERID,FNAME,FFORBIDSTATUS) VALUES(101,'张三','A')");
+            long condition = TestData.Condition(ctx, "IBPM_GetUserInfo(FCreatorId_Id).FName == '张三'");
             Action(ctx, "Save", condition.ToString(), InvokeClose());
 
-            string orderId = TestData.Order(ctx, "SO-1", 100);
+            string orderId = TestData.Order(ctx, "SO-1", 100, "C1", 101);
 
             Assert.Equal("B", TestData.Load(ctx, "DEMO_Order", orderId)["CloseStatus"]);
         }

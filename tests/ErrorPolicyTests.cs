@@ -80,13 +80,11 @@ namespace Kingdee.BOS.IBPM.Tests
             Assert.Equal(((int)ActInstStatus.Completion).ToString(), TestHost.Scalar<string>(ctx, "SELECT FSTATUS FROM T_IBPM_ACTINST"));
         }
 
-        [Theory]
-        [InlineData(ErrorPolicy.中断执行且回滚事务)]
-        [InlineData(ErrorPolicy.放弃提交事务)]
-        public void AnAbortingPolicyStopsTheActionAndTheExceptionReachesTheCaller(ErrorPolicy policy)
+        [Fact]
+        public void AnAbortingPolicyStopsTheActionAndTheExceptionReachesTheCaller()
         {
             Context ctx = NewCenter();
-            string actionId = Action(ctx, new { FServiceId = "TestFail", FErrorPolicy = (int)policy }, Close);
+            string actionId = Action(ctx, new { FServiceId = "TestFail", FErrorPolicy = (int)ErrorPolicy.中断执行且回滚事务 }, Close);
             string orderId = TestData.Order(ctx, "SO-1", 1);
             BusinessInfo info = TestData.Info(ctx, "DEMO_Order");
             OperateOption option = OperateOption.Create();

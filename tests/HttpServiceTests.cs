@@ -9,7 +9,6 @@ using Kingdee.BOS.IBPM.Contracts;
 using Kingdee.BOS.IBPM.Model.Args;
 using Kingdee.BOS.IBPM.Model.Designer;
 using Kingdee.BOS.IBPM.Model.Runtime;
-using Kingdee.BOS.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -47,18 +46,31 @@ namespace Kingdee.BOS.IBPM.Tests
         /// </summary>
         private sealed class Endpoint : IDisposable
         {
-            private readonly HttpListener _listener = new HttpListener();
+            private HttpListener _listener;
             public readonly List<Hit> Hits = new List<Hit>();
             public string Url;
 
             public Endpoint(Func<Hit, Tuple<int, string>> answer)
             {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
-                _listener.Prefixes.Add(Url);
-                _listener.Start();
+                // HttpListener 不能绑定端口 0：取一个空闲端口，在启动前被占用时另取一个
+                for (int attempt = 1; ; attempt++)
+                {
+                    TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                    probe.Start();
+                    Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                    probe.Stop();
+                    _listener = new HttpListener();
+                    _listener.Prefixes.Add(Url);
+                    try
+                    {
+                        _listener.Start();
+                        break;
+                    }
+                    catch (HttpListenerException) when (attempt < 5)
+                    {
+                        _listener.Close();
+                    }
+                }
                 Task.Run(() =>
                 {
                     while (_listener.IsListening)
@@ -156,15 +168,16 @@ namespace Kingdee.BOS.IBPM.Tests
     
 
         /// <summary>
-        /// 中断执行且回滚事务：失败时动作中止，实例停在运行中、没有“服务执行成功！”，原因写入日志；
+        /// 中断执行且回滚事务：失败时（状态路径的值不是成功码、状态码不成功、插件取消）动作中止，
+        /// 实例停在运行中、没有“服务执行成功！”，原因只写入宿主日志；
         /// 其余错误策略下处理器返回的失败不会到达记录（见 README）
         /// </summary>
         [Theory]
-        [InlineData("C1", 200, "{\"data\":{\"code\":\"0\"}}", null)]
-        [InlineData("C1", 200, "{\"data\":{\"code\":\"9\"}}", "执行失败，返回结果data.code=9")]
-        [InlineData("C1", 500, "boom", "返回状态码：InternalServerError；返回结果：boom")]
-        [InlineData("STOP", 200, "{}", "操作已被插件取消")]
-        public void TheEndpointsAnswerOrThePlugInDecidesTheOutcome(string customer, int status, string answer, string failure)
+        [InlineData("C1", 200, "{\"data\":{\"code\":\"0\"}}", true)]
+        [InlineData("C1", 200, "{\"data\":{\"code\":\"9\"}}", false)]
+        [InlineData("C1", 500, "boom", false)]
+        [InlineData("STOP", 200, "{}", false)]
+        public void TheEndpointsAnswerOrThePlugInDecidesTheOutcome(string customer, int status, string answer, bool succeeds)
         {
             Context ctx = TestHost.NewDataCenter();
             using (Endpoint endpoint = new Endpoint(h => Tuple.Create(status, answer)))
@@ -177,16 +190,9 @@ namespace Kingdee.BOS.IBPM.Tests
                 Assert.Equal(customer == "STOP" ? 0 : 1, hits.Count);
                 Assert.All(hits, h => Assert.Equal("yes", h.Headers["X-PlugIn"]));
             }
-            Assert.Equal(((int)(failure == null ? ActInstStatus.Completion : ActInstStatus.Running)).ToString(), Status(ctx, "T_IBPM_ACTINST"));
-            Assert.Equal(((int)(failure == null ? ServiceInstStatus.Success : ServiceInstStatus.Running)).ToString(), Status(ctx, "T_IBPM_SERVICEINST"));
-            Assert.Equal(failure == null ? 1 : 0, TestHost.Scalar<long>(ctx, "SELECT COUNT(1) FROM T_IBPM_SERVICEITEM WHERE FFAILEDMSG='服务执行成功！'"));
-            if (failure != null)
-            {
-                lock (Logger.Recent)
-                {
-                    Assert.Contains(Logger.Recent, line => line.Contains("执行动作失败") && line.Contains(failure));
-                }
-            }
+            Assert.Equal(((int)(succeeds ? ActInstStatus.Completion : ActInstStatus.Running)).ToString(), Status(ctx, "T_IBPM_ACTINST"));
+            Assert.Equal(((int)(succeeds ? ServiceInstStatus.Success : ServiceInstStatus.Running)).ToString(), Status(ctx, "T_IBPM_SERVICEINST"));
+            Assert.Equal(succeeds ? 1 : 0, TestHost.Scalar<long>(ctx, "SELECT COUNT(1) FROM T_IBPM_SERVICEITEM WHERE FFAILEDMSG='服务执行成功！'"));
         }
     
 

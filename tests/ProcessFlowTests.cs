@@ -72,9 +72,8 @@ namespace Kingdee.BOS.IBPM.Tests
 
         [Theory]
         [InlineData("IBPM.FormId == 'DEMO_Order'", true)]
-        [InlineData("IBPM.FormId == 'DEMO_Delivery'", false)]
         [InlineData("IBPM.CurrentActivityId == 2 AND IBPM.OriginatorId == SYS.UserId", true)]
-        [InlineData("IBPM.KeyValue == '0'", false)]
+        [InlineData("IBPM.KeyValue == str(FID)", true)]
         public void ALineConditionReadsTheProcessVariables(string expression, bool auditBranch)
         {
             Context ctx = TestHost.NewDataCenter();

@@ -60,14 +60,14 @@ namespace Kingdee.BOS.IBPM.Tests
         /// <summary>
         /// 示例订单（DEMO_Order）
         /// </summary>
-        public static string Order(Context ctx, string billNo, decimal amount, string customer = "C1")
+        public static string Order(Context ctx, string billNo, decimal amount, string customer = "C1", long creatorId = 100)
         {
             return SaveOk(ctx, "DEMO_Order", Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
                 FBillNo = billNo,
                 FAmount = amount,
                 FCustomer = customer,
-                FCreatorId = 100,
+                FCreatorId = creatorId,
                 FEntity = new[] { new { FMaterial = "M1", FQty = 2, FPrice = 5 }, new { FMaterial = "M2", FQty = 10, FPrice = 1 } }
             }));
         }
