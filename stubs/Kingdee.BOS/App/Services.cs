@@ -255,7 +255,7 @@ namespace Kingdee.BOS.App.Core
                     && !string.IsNullOrEmpty(rp.RefIdPropertyName) && type.Properties.ContainsKey(rp.RefIdPropertyName))
                 {
                     object refId = obj[rp.RefIdPropertyName];
-                    if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(refId) && Convert.ToString(refId) != "0")
+                    if (!ObjectUtils.IsNullOrZero(refId))
                     {
                         DynamicObject refObj = Load(conn, new[] { refId }, rp.ComplexPropertyType, depth + 1).FirstOrDefault();
                         obj.SetRaw(rp.Ordinal, refObj);
@@ -287,7 +287,7 @@ namespace Kingdee.BOS.App.Core
             DynamicProperty pk = type.PrimaryKey;
             object id = obj[pk];
             bool exists = false;
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(id) || Convert.ToString(id) == "0")
+            if (ObjectUtils.IsNullOrZero(id))
             {
                 id = NewKey(conn, type);
                 obj[pk] = id;
@@ -309,7 +309,7 @@ namespace Kingdee.BOS.App.Core
                 values[type.ParentKeyAlias] = parentId;
             }
             // 没有设置序号（0）的行取其位置
-            if (!string.IsNullOrEmpty(type.SeqAlias) && (!values.TryGetValue(type.SeqAlias, out object seqValue) || ObjectUtils.IsNullOrEmptyOrWhiteSpace(seqValue) || Convert.ToString(seqValue) == "0"))
+            if (!string.IsNullOrEmpty(type.SeqAlias) && (!values.TryGetValue(type.SeqAlias, out object seqValue) || ObjectUtils.IsNullOrZero(seqValue)))
             {
                 values[type.SeqAlias] = seq;
             }

@@ -499,7 +499,7 @@ namespace Kingdee.BOS.Core.DynamicForm.Operation
                 List<Field> fields = validateContext.BusinessInfo.Entrys[0].Fields.Where(f => f.MustInput).ToList();
                 foreach (ExtendedDataEntity e in dataEntities)
                 {
-                    foreach (Field field in fields.Where(f => ObjectUtils.IsNullOrEmptyOrWhiteSpace(f.GetFieldValue(e.DataEntity)) || System.Convert.ToString(f.GetFieldValue(e.DataEntity)) == "0"))
+                    foreach (Field field in fields.Where(f => ObjectUtils.IsNullOrZero(f.GetFieldValue(e.DataEntity))))
                     {
                         string pk = ObjectUtils.Object2String(e.DataEntity["Id"]);
                         validateContext.AddError(e.DataEntity, new ValidationErrorInfo(field.Key, pk, e.DataEntityIndex, 0, pk,

@@ -16,6 +16,14 @@ namespace Kingdee.BOS.Util
             return value == null || value is DBNull || string.IsNullOrWhiteSpace(Convert.ToString(value));
         }
 
+        /// <summary>
+        /// 空值或 0：未设置的内码、序号
+        /// </summary>
+        internal static bool IsNullOrZero(object value)
+        {
+            return IsNullOrEmptyOrWhiteSpace(value) || Convert.ToString(value) == "0";
+        }
+
         public static string Object2String(object value)
         {
             if (value == null || value is DBNull)

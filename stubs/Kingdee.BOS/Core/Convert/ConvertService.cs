@@ -325,7 +325,7 @@ namespace Kingdee.BOS.App.Core
             object id = baseData.RefIdDynamicProperty.GetValue(obj);
             DynamicComplexProperty refProperty = baseData.DynamicProperty as DynamicComplexProperty;
             DynamicObject refObj = null;
-            if (refProperty != null && refProperty.ComplexPropertyType != null && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(id) && ObjectUtils.Object2String(id) != "0")
+            if (refProperty != null && refProperty.ComplexPropertyType != null && !ObjectUtils.IsNullOrZero(id))
             {
                 refObj = new ViewService().LoadSingle(ctx, id, refProperty.ComplexPropertyType);
             }

@@ -139,7 +139,7 @@ namespace Kingdee.BOS.Core.DependencyRules
             }
             // 被引用的实体未加载（表单没有元数据）：单据类型取字段的可选项，其余只有主键
             object id = GetProperty(owner, baseData.PropertyName + "_Id");
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(id) || System.Convert.ToString(id) == "0")
+            if (ObjectUtils.IsNullOrZero(id))
             {
                 return null;
             }
