@@ -15,15 +15,21 @@ using Xunit;
 namespace Kingdee.BOS.IBPM.Tests
 {
     /// <summary>
-    /// 测试服务：每次执行都抛出异常，按数据中心计数
+    /// 测试服务：抛出异常（数据中心在 FailedCalls 中时只有前几次），按数据中心计数
     /// </summary>
     public class FailingServiceHandler : AbstractServiceJobHandler
     {
         public static readonly ConcurrentDictionary<string, int> Calls = new ConcurrentDictionary<string, int>();
 
+        public static readonly ConcurrentDictionary<string, int> FailedCalls = new ConcurrentDictionary<string, int>();
+
         public override ExecuteJobResult Execute()
         {
-            Calls.AddOrUpdate(BOSContext.DBId, 1, (k, v) => v + 1);
+            int calls = Calls.AddOrUpdate(BOSContext.DBId, 1, (k, v) => v + 1);
+            if (FailedCalls.TryGetValue(BOSContext.DBId, out int failedCalls) && calls > failedCalls)
+            {
+                return new ExecuteJobResult { IsSuccess = true };
+            }
             throw new InvalidOperationException("service failed");
         }
     }
@@ -77,6 +83,21 @@ namespace Kingdee.BOS.IBPM.Tests
             // 第一次执行之后再重试 RetryCount 次
             Assert.Equal(3, FailingServiceHandler.Calls[ctx.DBId]);
             Assert.Equal(((int)ServiceInstStatus.Success).ToString(), TestHost.Scalar<string>(ctx, "SELECT FSTATUS FROM T_IBPM_SERVICEINST"));
+            Assert.Equal(((int)ActInstStatus.Completion).ToString(), TestHost.Scalar<string>(ctx, "SELECT FSTATUS FROM T_IBPM_ACTINST"));
+        }
+
+        [Fact]
+        public void RetryAndContinueKeepsARetryThatSucceeds()
+        {
+            Context ctx = NewCenter();
+            FailingServiceHandler.FailedCalls[ctx.DBId] = 1;
+            Action(ctx, new { FServiceId = "TestFail", FErrorPolicy = (int)ErrorPolicy.RetryAndContinue, FRetryCount = 2 });
+
+            TestData.Order(ctx, "SO-1", 1);
+
+            Assert.Equal(2, FailingServiceHandler.Calls[ctx.DBId]);
+            Assert.Equal(((int)ServiceInstStatus.Success).ToString(), TestHost.Scalar<string>(ctx, "SELECT FSTATUS FROM T_IBPM_SERVICEINST"));
+            Assert.Equal(0L, TestHost.Scalar<long>(ctx, "SELECT FFAILEDCOUNT FROM T_IBPM_SERVICEINST"));
             Assert.Equal(((int)ActInstStatus.Completion).ToString(), TestHost.Scalar<string>(ctx, "SELECT FSTATUS FROM T_IBPM_ACTINST"));
         }
 

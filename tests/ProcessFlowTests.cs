@@ -1,5 +1,6 @@
 using System.Linq;
 using Kingdee.BOS.App.Core;
+using Kingdee.BOS.App.Core.ScheduleService;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.IBPM.Model.Runtime;
 using Kingdee.BOS.Orm.DataEntity;
@@ -68,6 +69,10 @@ namespace Kingdee.BOS.IBPM.Tests
             DynamicObjectCollection acts = TestHost.Query(ctx, "SELECT FACTIVITYID,FSTATUS FROM T_IBPM_ACTINST WHERE FPROCINSTID=@A ORDER BY FACTIVITYID", proc[0]["FPROCINSTID"]);
             Assert.Equal(new[] { "1", "2", "3", "5" }, acts.Select(a => a["FACTIVITYID"].ToString()));
             Assert.All(acts, a => Assert.Equal(((int)ActInstStatus.Completed).ToString(), a["FSTATUS"].ToString()));
+
+            // 开始流程的消息服务描述它的流程实例
+            IAsyncService start = (IAsyncService)System.Activator.CreateInstance(typeof(ProcessInstance).Assembly.GetType("Kingdee.BOS.IBPM.App.Core.AsyncService.StartProcAsyncService"), true);
+            Assert.Contains(proc[0]["FPROCINSTID"].ToString(), start.GetDataInfo(new ProcessInstance { ProcInstId = proc[0]["FPROCINSTID"].ToString() }));
         }
 
         [Theory]

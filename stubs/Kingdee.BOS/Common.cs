@@ -151,7 +151,7 @@ namespace Kingdee.BOS.JSON
     {
         public static JSONArray Parse(string json)
         {
-            return string.IsNullOrWhiteSpace(json) ? new JSONArray() : (JSONArray)KDObjectConverter.FromToken(JToken.Parse(json));
+            return string.IsNullOrWhiteSpace(json) ? null : (JSONArray)KDObjectConverter.FromToken(JToken.Parse(json));
         }
 
         public string ToJSONString()

@@ -29,13 +29,13 @@ namespace Kingdee.BOS.IBPM.App.Core.AsyncService
 
         public string GetDataInfo(object arg)
         {
-            var obj = arg as WakeupEngineArgs;
+            var obj = arg as ProcessInstance;
             var sb = new StringBuilder();
-            sb.AppendFormat(ResManager.LoadKDString("节点实例Id:{0}", "002525030023202", SubSystemType.WORKFLOW), obj.ActInstId);
+            sb.AppendFormat(ResManager.LoadKDString("流程实例Id:{0}", "002525030023203", SubSystemType.WORKFLOW), obj.ProcInstId);
             sb.Append(" \r\n");
-            foreach (var item in obj.Variables)
+            foreach (var item in obj.DynamicObjectType.Properties)
             {
-                sb.AppendFormat(ResManager.LoadKDString("变量名:{0}, 值:{1}", "002525030023199", SubSystemType.WORKFLOW), item.Key, item.Value);
+                sb.AppendFormat(ResManager.LoadKDString("属性名:{0}, 值:{1}", "002525030023204", SubSystemType.WORKFLOW), item.Name, item.GetValue(obj));
                 sb.Append(" \r\n");
             }
             return sb.ToString();

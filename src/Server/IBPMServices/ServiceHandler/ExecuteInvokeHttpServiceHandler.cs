@@ -221,7 +221,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                         var headParam = new JSONObject();
                         headParam.Put("HeadKey", tokenKey);
                         headParam.Put(HEADVALUE, token);
-                        paraArray = JSONArray.Parse(ServiceParas[HEADPARAMS]);
+                        paraArray = JSONArray.Parse(ServiceParas[HEADPARAMS]) ?? new JSONArray();
                         paraArray.Add(headParam);
                         ServiceParas[HEADPARAMS] = paraArray.ToJSONString();
                         break;
@@ -231,7 +231,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                         var bodyParam = new JSONObject();
                         bodyParam.Put("BodyKey", tokenKey);
                         bodyParam.Put(BODYVALUE, token);
-                        paraArray = JSONArray.Parse(ServiceParas[BODYPARAMS]);
+                        paraArray = JSONArray.Parse(ServiceParas[BODYPARAMS]) ?? new JSONArray();
                         paraArray.Add(bodyParam);
                         ServiceParas[BODYPARAMS] = paraArray.ToJSONString();
                         break;
@@ -241,7 +241,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                         var urlParam = new JSONObject();
                         urlParam.Put("UrlKey", tokenKey);
                         urlParam.Put("UrlValue", token);
-                        paraArray = JSONArray.Parse(ServiceParas[URLPARAMS]);
+                        paraArray = JSONArray.Parse(ServiceParas[URLPARAMS]) ?? new JSONArray();
                         paraArray.Add(urlParam);
                         ServiceParas[URLPARAMS] = paraArray.ToJSONString();
                         break;

@@ -541,7 +541,7 @@ LEFT JOIN  T_IBPM_SERVICEINST T2 ON T1.FACTINSTID=T2.FACTINSTID AND T0.FENTRYID=
                 {
                     DoExecutePolicy(step);
                     CreateServiceItem(ctx, actInstId, svrInstId, ServiceItemStatus.Success, "");
-                    break;
+                    return;
 
                 }
                 catch (Exception ex1)
