@@ -75,6 +75,10 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                     }
                     ServiceParas = args.ServiceParas;
                 }
+                else
+                {
+                    return SetErrorResult(errMsgCreateService);
+                }
             }
             var authType = ServiceParas["AuthType"];
             if (authType == AUTHTYPE_OAUTHOR || authType == AUTHTYPE_CUSTOMER)

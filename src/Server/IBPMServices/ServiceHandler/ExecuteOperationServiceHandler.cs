@@ -150,6 +150,14 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             {
                 return errorMsg;
             }
+            else if (result == null || (!result.IsSuccess && ListUtils.IsEmpty(result.SuccessDataEnity)))
+            {
+                return ResManager.LoadKDString("自动执行操作失败", "002534030016988", SubSystemType.BOS);
+            }
+            else if (!string.IsNullOrWhiteSpace(successMsg))
+            {
+                return successMsg;
+            }
             else
             {
                 return ResManager.LoadKDString("自动执行操作成功", "002534030016987", SubSystemType.BOS);

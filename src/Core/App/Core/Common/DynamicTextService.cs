@@ -111,7 +111,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
             string entryPkFieldName = billBiz.Entrys[0].EntryPkFieldName;
 
             // 确保动态内容只能分布在同一单据体的字段变量，按行拆分
-            string[] lineContents = objParam.DynamicTextStr.Split(new char[] { '\r', '\n' });
+            string[] lineContents = objParam.DynamicTextStr.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
             StringBuilder sbAllContent = new StringBuilder(1024);
             StringBuilder sbDynamicTextPart = new StringBuilder(1024);
             bool bIsDynamicRow = false;   // 是否为动态行
@@ -249,7 +249,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
                                 IsNumber = var.IsNumber
                             });
 
-                            DynamicTextLineVar lingVar = CreateLinkDynamicTextLineVar(billBiz, text, idx);
+                            DynamicTextLineVar lingVar = CreateLinkDynamicTextLineVar(billBiz, var.Key, idx);
                             if (lingVar != null)
                             {
                                 lstDynamicTextLineVar.Add(lingVar);

@@ -143,6 +143,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ParticipantMember
                 strSql.Append(" SELECT A.FUSERID,A.FNAME FROM T_SEC_USER A ");
                 var tmpTableName = StringUtils.GetSqlWithCardinality(memberList.Select(p => p.Name).Distinct().Count(), "@FID", 2, true);
                 strSql.Append(" INNER JOIN " + tmpTableName + " x on x.FID = A.FNAME ");
+                strSql.Append(" WHERE A.FFORBIDSTATUS = 'A' ");
 
                 List<SqlParam> parameters = new List<SqlParam>();
                 parameters.Add(new SqlParam("@FID", KDDbType.StringArray, memberList.Select(p => p.Name).Distinct().ToArray()));

@@ -17,7 +17,11 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
         /// </summary>
         internal static void SendStartProc(Context ctx, ProcessInstance args)
         {
-            SendAsyncMessage<StartProcAsyncService>(ctx, args, null);
+            var ex = SendAsyncMessage<StartProcAsyncService>(ctx, args, null);
+            if (ex != null)
+            {
+                throw ex;
+            }
         }
 
         /// <summary>
@@ -25,7 +29,11 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
         /// </summary>
         internal static void SendWakeup(Context ctx, WakeupEngineArgs args)
         {
-            SendAsyncMessage<WakeUpAsyncService>(ctx, args, null);
+            var ex = SendAsyncMessage<WakeUpAsyncService>(ctx, args, null);
+            if (ex != null)
+            {
+                throw ex;
+            }
         }
 
         /// <summary>
