@@ -249,10 +249,10 @@ namespace Kingdee.BOS.IBPM.App.Core.Common
                                 IsNumber = var.IsNumber
                             });
 
-                            DynamicTextLineVar lingVar = CreateLinkDynamicTextLineVar(billBiz, var.Key, idx);
-                            if (lingVar != null)
+                            DynamicTextLineVar linkVar = CreateLinkDynamicTextLineVar(billBiz, var.Key, idx);
+                            if (linkVar != null)
                             {
-                                lstDynamicTextLineVar.Add(lingVar);
+                                lstDynamicTextLineVar.Add(linkVar);
                             }
                         }
                     }

@@ -115,7 +115,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 ServiceId = ObjectUtils.Object2String(templateEntry["ServiceId"]),
                 ServicePara = ObjectUtils.Object2String(templateEntry["ServicePara"]),
                 ServiceDescription = templateEntry["ServiceDescription"] as LocaleValue,
-                ExecutePolicy = ObjectUtils.Object2Int(templateEntry["ExecutePolicy"]) == 1 ? ExecutePolicy.And : ExecutePolicy.Or,
+                ExecutePolicy = ObjectUtils.Object2Int(templateEntry["ExecutePolicy"]) == 1 ? ExecutePolicy.Polling : ExecutePolicy.Immediate,
                 ErrorPolicy = (ErrorPolicy)ObjectUtils.Object2Int(templateEntry["ErrorPolicy"]),
                 ConditionType =ObjectUtils.Object2String(templateEntry["ConditionType"]),
                 ConditionId = ObjectUtils.Object2Int64(templateEntry["ConditionId"]),
@@ -160,10 +160,10 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 string sql = "SELECT FID FROM T_IBPM_ACTION WHERE FBILLSTATUS = '1' AND FFORMID=@FFORMID AND FOPERATIONCODE=@FOPERATIONCODE";
 
                 // 带参数形式执行
-                var resule = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text,
+                var result = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text,
                      new SqlParam("FFORMID", KDDbType.AnsiString, data.FormId),
                     new SqlParam("FOPERATIONCODE", KDDbType.AnsiString, data.OperationCode));
-                lstActionIds = (from m in resule select ObjectUtils.Object2String(m[0])).ToList();
+                lstActionIds = (from m in result select ObjectUtils.Object2String(m[0])).ToList();
                 CacheUtil.SetCache(ctx.GetAreaCacheKey(), "IBPM", cacheKey, lstActionIds);
             }
             return lstActionIds;
@@ -186,10 +186,10 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
             string[] bizObjectIds = data.KeyValues.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             FormMetadata metaData = (FormMetadata)ServiceHelper.GetService<IMetaDataService>().Load(ctx, formId, true);
             BusinessInfo bizInfo = metaData.BusinessInfo;
-            DynamicObject[] data2 = viewService.Load(ctx, bizObjectIds, bizInfo.GetDynamicObjectType());
-            foreach (DynamicObject d in data2)
+            DynamicObject[] billDatas = viewService.Load(ctx, bizObjectIds, bizInfo.GetDynamicObjectType());
+            foreach (DynamicObject billData in billDatas)
             {
-                this.ExecuteActions(ctx, bizInfo, d, data, actions);
+                this.ExecuteActions(ctx, bizInfo, billData, data, actions);
             }
         }
 
@@ -229,18 +229,18 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
         {
             try
             {
-                int ObjectType = 173; // 单据类型:173:IBPM动作设计
+                int objectType = 173; // 单据类型:173:IBPM动作设计
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(sProductVersion))
                 {
                     sProductVersion = ServiceFactory.GetDataCenterService(ctx).GetProductVersion(ctx);
-                    sOSLogServiceIsOpen = ServiceHelper.GetService<IOSLogService>().IsOpen(ctx, LogType.UserBehaviorLog, ObjectType);
+                    sOSLogServiceIsOpen = ServiceHelper.GetService<IOSLogService>().IsOpen(ctx, LogType.UserBehaviorLog, objectType);
                 }
                 if (!sOSLogServiceIsOpen)
                 {
                     return;
                 }
                 string utcStr = ctx.CurrentUserTimeZone.UtcOffset.ToString();
-                UserBehaviorLog log = new UserBehaviorLog(ObjectType, ctx.KDPassportId, bizInfo.GetForm().Id, "", data.OperationCode, 1, "")
+                UserBehaviorLog log = new UserBehaviorLog(objectType, ctx.KDPassportId, bizInfo.GetForm().Id, "", data.OperationCode, 1, "")
                 {
                     ErpUserName = ctx.UserName,
                     GDCID = ctx.GDCID,

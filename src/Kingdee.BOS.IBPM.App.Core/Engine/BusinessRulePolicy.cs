@@ -256,15 +256,15 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
         private string GetBosBillNo(string formId, object pkValue)
         {
             var businessInfo = OperateContextUtil.GetActionBusinessInfo(this.OperateContext);
-            var billNoDesignEdit1 = businessInfo.GetBillNoField();
+            var billNoField = businessInfo.GetBillNoField();
             var billNo = string.Empty;
-            if (billNoDesignEdit1 == null || string.IsNullOrWhiteSpace(billNoDesignEdit1.Key))
+            if (billNoField == null || string.IsNullOrWhiteSpace(billNoField.Key))
             {
                 billNo = formId + pkValue.ToString();
             }
             else
             {
-                var value = businessInfo.GetField(billNoDesignEdit1.Key).DynamicProperty.GetValue(_billData);
+                var value = businessInfo.GetField(billNoField.Key).DynamicProperty.GetValue(_billData);
                 billNo = ObjectUtils.Object2String(value);
             }
 
@@ -530,12 +530,12 @@ LEFT JOIN  T_IBPM_SERVICEINST T2 ON T1.FACTINSTID=T2.FACTINSTID AND T0.FENTRYID=
         {
             var entryId = step.Action.EntryId;
             var svrInstId = GetSvrInstIdWithAdd(ctx, actInstId, entryId);//获取服务实例主键
-            var retrycount = step.Action.RetryCount;
-            if (retrycount <= 0)
+            var retryCount = step.Action.RetryCount;
+            if (retryCount <= 0)
             {
-                retrycount = 1;
+                retryCount = 1;
             }
-            for (int i = 0; i < retrycount; i++)
+            for (int i = 0; i < retryCount; i++)
             {
                 try
                 {
@@ -546,7 +546,7 @@ LEFT JOIN  T_IBPM_SERVICEINST T2 ON T1.FACTINSTID=T2.FACTINSTID AND T0.FENTRYID=
                 }
                 catch (Exception ex1)
                 {
-                    if (i < (retrycount - 1))
+                    if (i < (retryCount - 1))
                     {
                         continue;
                     }
@@ -614,8 +614,8 @@ LEFT JOIN  T_IBPM_SERVICEINST T2 ON T1.FACTINSTID=T2.FACTINSTID AND T0.FENTRYID=
                     CreatorId = ctx.UserId,
                     CreateDate = current
                 };
-                var result1 = ServiceHelper.GetService<ISaveService>().Save(ctx, new DynamicObject[] { info.DataEntity });
-                if (ListUtils.IsEmpty(result1))
+                var saveResult = ServiceHelper.GetService<ISaveService>().Save(ctx, new DynamicObject[] { info.DataEntity });
+                if (ListUtils.IsEmpty(saveResult))
                 {
                     throw new IBPMException(ResManager.LoadKDString("创建轮询实例失败。", "00222898030037028", SubSystemType.IBPM));
                 }

@@ -77,23 +77,23 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
             try
             {
                 // 获取条件分组
-                var operationService = ServiceHelper.GetService<IViewService>();
+                var viewService = ServiceHelper.GetService<IViewService>();
                 
                 var metaDataService = ServiceHelper.GetService<IMetaDataService>();
                 //获取条件分组的表单元数据
-                FormMetadata context = metaDataService.Load(Ctx, "IBPM_ConditionGroup", true) as FormMetadata;
-                BusinessInfo businessInfo = context.BusinessInfo;
+                FormMetadata formMetadata = metaDataService.Load(Ctx, "IBPM_ConditionGroup", true) as FormMetadata;
+                BusinessInfo businessInfo = formMetadata.BusinessInfo;
 
-                DynamicObject[] ConditionGroup = operationService.Load(Ctx, new Object[] { Action.ConditionId }, businessInfo.GetDynamicObjectType());
+                DynamicObject[] conditionGroup = viewService.Load(Ctx, new Object[] { Action.ConditionId }, businessInfo.GetDynamicObjectType());
 
                 //获取条件分组单据头自定义条件分录
-                List<ConditionGroupRow> CustomizeConditions = this.GetCustomizeConditions(ConditionGroup[0]);
-                if (CustomizeConditions.Count == 0)
+                List<ConditionGroupRow> customizeConditions = this.GetCustomizeConditions(conditionGroup[0]);
+                if (customizeConditions.Count == 0)
                 {
                     return true;
                 }
 
-                return this.EvaluateConditionGroupToBool(CustomizeConditions);
+                return this.EvaluateConditionGroupToBool(customizeConditions);
             }
             catch (Exception ex)
             {
@@ -127,10 +127,10 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
 
             foreach (var tabItem in targetTableNames)
             {
-                var filerItems = idList.Where(p => p.Tbl.EqualsIgnoreCase(tabItem.Key)).ToList();
-                if (filerItems.Count > 0)
+                var filterItems = idList.Where(p => p.Tbl.EqualsIgnoreCase(tabItem.Key)).ToList();
+                if (filterItems.Count > 0)
                 {
-                    rsltDic[tabItem.Key] = filerItems;
+                    rsltDic[tabItem.Key] = filterItems;
                 }
             }
 
@@ -152,7 +152,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
             try
             {
                 // 通过条件分组获取自定义的条件
-                var operationService = ServiceHelper.GetService<IViewService>();
+                var viewService = ServiceHelper.GetService<IViewService>();
 
                 
                 List<LoadInstancesByCrossEntityIdArgs> parameters = null;
@@ -160,13 +160,13 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
                 foreach (var conditionRow in conditionGroupRows)
                 {
                     //表单ID                    
-                    var tarGetForm_Id = ObjectUtils.Object2String(conditionRow.ConditionData["FTagetForm_Id"]);
+                    var targetFormId = ObjectUtils.Object2String(conditionRow.ConditionData["FTagetForm_Id"]);
                     //获取目标单据的表单元数据
                     var metaDataService = ServiceHelper.GetService<IMetaDataService>();
-                    FormMetadata form = metaDataService.Load(Ctx, tarGetForm_Id, true) as FormMetadata;
+                    FormMetadata form = metaDataService.Load(Ctx, targetFormId, true) as FormMetadata;
                     BusinessInfo dbInfo = form.BusinessInfo;
 
-                    if (tarGetForm_Id.EqualsIgnoreCase(this.SrcBusinessInfo.GetForm().Id))
+                    if (targetFormId.EqualsIgnoreCase(this.SrcBusinessInfo.GetForm().Id))
                     {
                         //目标单=本体单
                         var expContext = new IBPMExpressionContext(Ctx, this.SrcBusinessInfo, ExpressionUtils.GetBOSDynamicRow(this.SrcBusinessInfo, this.SrcBillData));
@@ -196,21 +196,21 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
                             continue;
                         }
 
-                        var entryEntity = dbInfo.Entrys[0]; //目标单头单体单据只有一个根实体
+                        var headEntity = dbInfo.Entrys[0]; //目标单头单体单据只有一个根实体
 
                         //目标单实体
-                        var entryEntity2s = dbInfo.Entrys.Where(p => p is EntryEntity && !(p is SubEntryEntity)).ToDictionary(p => p.TableName, p => p, StringComparer.OrdinalIgnoreCase);
+                        var entryEntities = dbInfo.Entrys.Where(p => p is EntryEntity && !(p is SubEntryEntity)).ToDictionary(p => p.TableName, p => p, StringComparer.OrdinalIgnoreCase);
 
-                        var entityAndIds = this.GetIdList(instances, entryEntity2s);
+                        var entityAndIds = this.GetIdList(instances, entryEntities);
                         List<Int64> trackAllBillIds = new List<Int64>();
                         //获取 单据ID-》分录ID
                         foreach (var item in entityAndIds)
                         {
                             var entryIds = item.Value.Select(p => p.EId).ToList();
-                            trackAllBillIds.AddRange(this.GetBillIdList(entryIds, entryEntity, entryEntity2s[item.Key]));
+                            trackAllBillIds.AddRange(this.GetBillIdList(entryIds, headEntity, entryEntities[item.Key]));
                         }
 
-                        DynamicObject[] objs = operationService.Load(Ctx, trackAllBillIds.Distinct().Select(p => (Object)p).ToArray(), dbInfo.GetDynamicObjectType());
+                        DynamicObject[] objs = viewService.Load(Ctx, trackAllBillIds.Distinct().Select(p => (Object)p).ToArray(), dbInfo.GetDynamicObjectType());
                         foreach (var obj in objs)
                         {
                             var expContext = new IBPMExpressionContext(Ctx, dbInfo, ExpressionUtils.GetBOSDynamicRow(dbInfo, obj));
@@ -340,38 +340,38 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
         private List<ConditionGroupRow> GetCustomizeConditions(DynamicObject obj)
         {
             List<ConditionGroupRow> rows = new List<ConditionGroupRow>();
-            DynamicObjectCollection rows1 = obj["EntityCustCondition"] as DynamicObjectCollection;
-            int NumCond = rows1.Count;
-            if (NumCond == 0)
+            DynamicObjectCollection entryRows = obj["EntityCustCondition"] as DynamicObjectCollection;
+            int conditionCount = entryRows.Count;
+            if (conditionCount == 0)
             {
                 return rows;
             }
 
 
-            List<object> condtionIds = new List<object>();
+            List<object> conditionIds = new List<object>();
 
-            for (int i = 0; i < NumCond; i++)
+            for (int i = 0; i < conditionCount; i++)
             { //遍历每条分录 
-                var objTmpRow = rows1[i];
+                var objTmpRow = entryRows[i];
                 //读条件条列
                 var condObj = objTmpRow["ConditionID"] as DynamicObject;
                 if (condObj != null)
                 {
-                    ConditionGroupRow lst = new ConditionGroupRow();
-                    lst.LeftBracket = Convert.ToString(objTmpRow[P_ConditionLeftBracket]); //左括号
-                    lst.ConditionId = Convert.ToString(condObj["Id"]);//条件ID                        
-                    lst.RightBracket = Convert.ToString(objTmpRow[P_ConditionRightBracket]); //右括号
-                    lst.ValidateValue = Convert.ToInt32(objTmpRow[P_ConditionValidateValue]) == 0; //验证值，默认是True
+                    ConditionGroupRow conditionRow = new ConditionGroupRow();
+                    conditionRow.LeftBracket = Convert.ToString(objTmpRow[P_ConditionLeftBracket]); //左括号
+                    conditionRow.ConditionId = Convert.ToString(condObj["Id"]);//条件ID                        
+                    conditionRow.RightBracket = Convert.ToString(objTmpRow[P_ConditionRightBracket]); //右括号
+                    conditionRow.ValidateValue = Convert.ToInt32(objTmpRow[P_ConditionValidateValue]) == 0; //验证值，默认是True
 
                     if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(objTmpRow[P_ConditionLogic])))
                     {
 
-                        lst.Logic = (ConditionLogic)Convert.ToInt32(objTmpRow[P_ConditionLogic]); //逻辑运算
+                        conditionRow.Logic = (ConditionLogic)Convert.ToInt32(objTmpRow[P_ConditionLogic]); //逻辑运算
                     }
 
-                    rows.Add(lst);
+                    rows.Add(conditionRow);
 
-                    condtionIds.Add(condObj["Id"]);
+                    conditionIds.Add(condObj["Id"]);
                 }
             }
 
@@ -381,12 +381,12 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
                 return rows;
             }
 
-            var operationService = ServiceHelper.GetService<IViewService>();
+            var viewService = ServiceHelper.GetService<IViewService>();
             var metaDataService = ServiceHelper.GetService<IMetaDataService>();
             //条件单据的表单元数据
             FormMetadata form = metaDataService.Load(Ctx, "IBPM_Condition", true) as FormMetadata;
             BusinessInfo dbInfo = form.BusinessInfo;
-            var results = operationService.Load(Ctx, condtionIds.Distinct().ToArray(), dbInfo.GetDynamicObjectType());
+            var results = viewService.Load(Ctx, conditionIds.Distinct().ToArray(), dbInfo.GetDynamicObjectType());
             var objDic = results.ToDictionary(p => Convert.ToString(p["Id"]));
 
             foreach (var item in rows)

@@ -29,29 +29,29 @@ public class FlowEngine
 	{
 		ActInstContext actInstCtx = CreateActInstContext(ctx, args.ActInstId);
 		ProcessInstance procInst = actInstCtx.ProcInstContext.ProcInst;
-		AbstractDataHandler abstractDataHandler;
+		AbstractDataHandler dataHandler;
 		switch (procInst.Status)
 		{
 			case ProcInstStatus.Ready:
-				abstractDataHandler = new ReadyDataHandler();
+				dataHandler = new ReadyDataHandler();
 				break;
 			case ProcInstStatus.Socket:
-				abstractDataHandler = new IdledDataHandler();
+				dataHandler = new IdledDataHandler();
 				break;
 			case ProcInstStatus.Suspend:
-				abstractDataHandler = new SuspendDataHandler();
+				dataHandler = new SuspendDataHandler();
 				break;
 			case ProcInstStatus.Completed:
-				abstractDataHandler = new CompletedDataHandler();
+				dataHandler = new CompletedDataHandler();
 				break;
 			case ProcInstStatus.Terminate:
-				abstractDataHandler = new TerminateDataHandler();
+				dataHandler = new TerminateDataHandler();
 				break;
 			default:
-				abstractDataHandler = new OtherDataHandler();
+				dataHandler = new OtherDataHandler();
 				break;
 		}
-		abstractDataHandler.Run(ctx, actInstCtx);
+		dataHandler.Run(ctx, actInstCtx);
 	}
 
 	public void Jump()
@@ -90,12 +90,12 @@ public class FlowEngine
 
 	internal ProcInstContext CreateProcInstContext(Context ctx, ProcessInstance procInst)
 	{
-		FlowElement processByInstId = FlowChartUtils.GetProcessByInstId(ctx, procInst.ProcInstId);
+		FlowElement process = FlowChartUtils.GetProcessByInstId(ctx, procInst.ProcInstId);
 		BusinessInfo businessInfo = (Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, procInst.FormId, true) as FormMetadata).BusinessInfo;
 		IViewService service = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>();
 		string key = businessInfo.Entrys[0].Key;
 		DynamicObject[] objs = service.Load(ctx, new string[1] { procInst.KeyValue }, businessInfo.GetDynamicObjectType());
-		ProcInstContext result = new ProcInstContext(ctx, businessInfo, processByInstId, procInst, new BOSDynamicRow(objs.FirstOrDefault(), key, businessInfo));
+		ProcInstContext result = new ProcInstContext(ctx, businessInfo, process, procInst, new BOSDynamicRow(objs.FirstOrDefault(), key, businessInfo));
 		new VariableService();
 		return result;
 	}

@@ -73,19 +73,19 @@ internal class ReadyDataHandler : AbstractDataHandler
 		{
 			return;
 		}
-		List<LineElement> list = process.Lines.Where((LineElement m) => m.SourceNodeId == actInst.ActivityId).ToList();
-		if (ListUtils.IsEmpty(list))
+		List<LineElement> lines = process.Lines.Where((LineElement m) => m.SourceNodeId == actInst.ActivityId).ToList();
+		if (ListUtils.IsEmpty(lines))
 		{
 			return;
 		}
-		BOSDynamicRow bOSDynamicRow = ExpressionUtils.GetBOSDynamicRow(ctx, businessInfo, actInstCtx.ProcInstContext.ProcInst.KeyValue);
-		IBPMExpressionContext iBPMExpressionContext = new IBPMExpressionContext(ctx, businessInfo, bOSDynamicRow, actInstCtx);
-		iBPMExpressionContext.SetFunctionManage(VariableService.GetFunctionLib(ctx));
+		BOSDynamicRow bosDynamicRow = ExpressionUtils.GetBOSDynamicRow(ctx, businessInfo, actInstCtx.ProcInstContext.ProcInst.KeyValue);
+		IBPMExpressionContext expressionContext = new IBPMExpressionContext(ctx, businessInfo, bosDynamicRow, actInstCtx);
+		expressionContext.SetFunctionManage(VariableService.GetFunctionLib(ctx));
 		FlowEngine flowEngine = new FlowEngine();
 		bool conditionResult;
-		foreach (LineElement item in list)
+		foreach (LineElement item in lines)
 		{
-			conditionResult = ExpressionUtils.GetConditionResult(iBPMExpressionContext, ObjectUtils.Object2Int(item.ConditionId));
+			conditionResult = ExpressionUtils.GetConditionResult(expressionContext, ObjectUtils.Object2Int(item.ConditionId));
 			if (conditionResult)
 			{
 				flowEngine.CreateActInst(ctx, actInst.ProcInstId, item.TargetNodeId, actInstCtx.ActInst.KeyValue);

@@ -30,12 +30,12 @@ namespace Kingdee.BOS.IBPM.App.Core.FuncDefine
 
 		public object GetUserInfo(long userId)
 		{
-			IMetaDataService service = ServiceHelper.GetService<IMetaDataService>();
+			IMetaDataService metaDataService = ServiceHelper.GetService<IMetaDataService>();
 			//取到表单元数据
-			FormMetadata formMetadata = (FormMetadata)(object)service.Load(m_ctx, "SEC_USER"/*用户*/, true);
+			FormMetadata formMetadata = (FormMetadata)(object)metaDataService.Load(m_ctx, "SEC_USER"/*用户*/, true);
 			//装载数据包
-			IViewService service2 = ServiceHelper.GetService<IViewService>();
-			var objs = service2.Load(m_ctx, new object[] { userId }, formMetadata.BusinessInfo.GetDynamicObjectType());
+			IViewService viewService = ServiceHelper.GetService<IViewService>();
+			var objs = viewService.Load(m_ctx, new object[] { userId }, formMetadata.BusinessInfo.GetDynamicObjectType());
 			if (ListUtils.IsEmpty(objs))
 			{
 				return null;

@@ -275,10 +275,10 @@ namespace Kingdee.BOS.IBPM.App.Core.ParticipantMember
             {
                 while (reader.Read())
                 {
-                    var departmentId = Convert.ToInt64(reader.GetValue(0));
-                    if (!resultList.Contains(departmentId))
+                    var postId = Convert.ToInt64(reader.GetValue(0));
+                    if (!resultList.Contains(postId))
                     {
-                        resultList.Add(departmentId);
+                        resultList.Add(postId);
                     }
                 }
                 reader.Close();

@@ -114,7 +114,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
         /// <param name="ctx"></param>
         /// <param name="procInstId"></param>
         /// <returns></returns>
-        internal ProcessInstance GetProcInst1(Context ctx, string procInstId)
+        internal ProcessInstance GetProcInst(Context ctx, string procInstId)
         {
             var lstView = ServiceHelper.GetService<IViewService>().Load(ctx, new[] { procInstId },
                 ProcessInstance.ProcessInstanceType);

@@ -81,7 +81,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 }
             }
             var authType = ServiceParas["AuthType"];
-            if (authType == AUTHTYPE_OAUTHOR || authType == AUTHTYPE_CUSTOMER)
+            if (authType == AUTHTYPE_OAUTH || authType == AUTHTYPE_CUSTOM)
             {
                 string errorMsg = string.Empty;
                 GetToken(authType, ref errorMsg);
@@ -166,7 +166,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 }
 
                 HttpResult httpResult = null;
-                if (authType == AUTHTYPE_OAUTHOR)
+                if (authType == AUTHTYPE_OAUTH)
                 {//oauth2.0
                     string clientId = setParams.ContainsKey("clientId") ? ObjectUtils.GetString(setParams["clientId"]) : "";
                     string clientSecret = setParams.ContainsKey("clientSecret") ? ObjectUtils.GetString(setParams["clientSecret"]) : "";
@@ -213,7 +213,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 }
             }
 
-            if (authType == AUTHTYPE_OAUTHOR)
+            if (authType == AUTHTYPE_OAUTH)
             {
                 token = "Bearer " + token;
             }
@@ -293,11 +293,11 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                         elem.Remove(delTestKey);
                     }
                     var value = ObjectUtils.GetString(elem[valueKey]);
-                    value = DynamicParsingUtils.RevoleParameterText(value);
+                    value = DynamicParsingUtils.ResolveParameterText(value);
                     var list = GetDynamicTextList(value);
                     if (list != null && list.Count > 0)
                     {
-                        elem[valueKey] = RevoleDynamicText(dyObj, info, list, value);
+                        elem[valueKey] = ResolveDynamicText(dyObj, info, list, value);
                     }
                     else
                     {
@@ -328,7 +328,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         /// <param name="list"></param>
         /// <param name="str"></param>
         /// <returns></returns>
-        private string RevoleDynamicText(DynamicObject dyObj, BusinessInfo info, List<string> list, string str)
+        private string ResolveDynamicText(DynamicObject dyObj, BusinessInfo info, List<string> list, string str)
         {
             foreach (var item in list)
             {
@@ -413,7 +413,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         private const string URLPARAMS = "UrlParams";
         private const string HEADVALUE = "HeadValue";
         private const string BODYVALUE = "BodyValue";
-        private const string AUTHTYPE_OAUTHOR = "1";
-        private const string AUTHTYPE_CUSTOMER = "2";
+        private const string AUTHTYPE_OAUTH = "1";
+        private const string AUTHTYPE_CUSTOM = "2";
     }
 }

@@ -106,7 +106,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             FormMetadata targetMetaData = metaDataService.Load(this.BOSContext, actionArgs.TargetFormId) as FormMetadata;
             var targetBizInfo = targetMetaData.BusinessInfo;
 
-            var ruleId = string.Empty;
+            var targetBillId = string.Empty;
             string filterString = this.GetFilterSql(this.BOSContext, sourceMetaData, filterExpression);
             AutoPushActionArgs autoPushActionArgs = new AutoPushActionArgs
             {
@@ -124,7 +124,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 IsAutoAudit = actionArgs.IsAutoAudit,
                 TargetSaveBillIds = actionArgs.TargetSaveBillIds
             };
-            DoPush(this.BOSContext, autoPushActionArgs, ref ruleId);
+            DoPush(this.BOSContext, autoPushActionArgs, ref targetBillId);
 
             return new ExecuteJobResult() { IsSuccess = true, Message = "Push is finished." };
         }
@@ -280,8 +280,8 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         private void DoRetryPush(Context ctx, AutoPushActionArgs actionArgs, ref string targetBillId)
         {
             object[] ids = actionArgs.TargetSaveBillIds.Split(new char[] { ',' });
-            IViewService serviceHelper = ServiceFactory.GetService<IViewService>(ctx);
-            DynamicObject[] loadedObjs = serviceHelper.Load(ctx, ids, actionArgs.TargetBizInfo.GetDynamicObjectType());
+            IViewService viewService = ServiceFactory.GetService<IViewService>(ctx);
+            DynamicObject[] loadedObjs = viewService.Load(ctx, ids, actionArgs.TargetBizInfo.GetDynamicObjectType());
             if (ListUtils.IsEmpty(loadedObjs))
             {
                 throw new Kingdee.BOS.IBPM.Model.IBPMException(string.Format(Kingdee.BOS.Resource.ResManager.LoadKDString("未查询到内码:{0}，FormId:{1}相关的单据！", "00232031030056278", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]), actionArgs.TargetSaveBillIds, actionArgs.TargetBizInfo.GetForm().Id));
@@ -373,12 +373,12 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             var ids = successDataEntitys.Select(p => p["Id"]).ToArray();
             // 提交目标单（只用"WebApi.Submit"进行提交）
             var result = this.DoSubmitByApi(ctx, actionArgs.TargetFormId, ids);
-            var successSubmiItems = result.SuccessDataEnity.ToList();
-            if (successSubmiItems.Count > 0 && actionArgs.IsAutoAudit)
+            var successSubmitItems = result.SuccessDataEnity.ToList();
+            if (successSubmitItems.Count > 0 && actionArgs.IsAutoAudit)
             {
                 // 审核目标单
-                var submitSuccIds = successSubmiItems.Select(p => p["Id"]).ToArray();
-                var auditResult = this.DoAudit(ctx, actionArgs, successSubmiItems, submitSuccIds);
+                var submitSuccIds = successSubmitItems.Select(p => p["Id"]).ToArray();
+                var auditResult = this.DoAudit(ctx, actionArgs, successSubmitItems, submitSuccIds);
                 result.MergeResult(auditResult);
             }
 
@@ -888,24 +888,24 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         private void DraftData(Context ctx, IOperationResult saveResult, BusinessInfo targetBizInfo,
             List<DynamicObject> lstTargetDataEntitys, OperateOption option)
         {
-            var lstSucDataEntity = new List<DynamicObject>();
+            var lstDraftDataEntity = new List<DynamicObject>();
             if (ListUtils.IsEmpty(saveResult.SuccessDataEnity))
             {
-                lstSucDataEntity = lstTargetDataEntitys;
+                lstDraftDataEntity = lstTargetDataEntitys;
             }
             else
             {
                 var succPKs = saveResult.SuccessDataEnity.Select(x => x["Id"].ToString());
-                lstSucDataEntity = lstTargetDataEntitys.Where(x => !succPKs.Contains(x["Id"].ToString())).ToList();
+                lstDraftDataEntity = lstTargetDataEntitys.Where(x => !succPKs.Contains(x["Id"].ToString())).ToList();
             }
 
-            if (ListUtils.IsEmpty(lstSucDataEntity))
+            if (ListUtils.IsEmpty(lstDraftDataEntity))
             {
                 return;
             }
 
             IDraftService draftService = Kingdee.BOS.App.ServiceHelper.GetService<IDraftService>();
-            IOperationResult draftResult = draftService.Draft(ctx, targetBizInfo, lstSucDataEntity.ToArray(), option);
+            IOperationResult draftResult = draftService.Draft(ctx, targetBizInfo, lstDraftDataEntity.ToArray(), option);
 
             // 将保存成功的暂存成功信息从操作结果OperateResult中去掉
             List<OperateResult> needDelete = saveResult.OperateResult.Where(x => !x.SuccessStatus).ToList();
@@ -993,10 +993,10 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             var data = $"{{\"ids\": \"{string.Join(",", ids.ToArray())}\"}}";
             try
             {
-                var respose = WebApiServiceCall.Submit(ctx, formId, data);
-                var respMsg = JsonUtil.Serialize(respose, true);
+                var response = WebApiServiceCall.Submit(ctx, formId, data);
+                var respMsg = JsonUtil.Serialize(response, true);
                 LoggerWithContext.Info(ctx, "BOS.IPBM.PushService.Submit", $"reqData:{data}；respData:{respMsg}");
-                var obj = Newtonsoft.Json.Linq.JObject.Parse(JsonUtil.Serialize(respose, true));
+                var obj = Newtonsoft.Json.Linq.JObject.Parse(JsonUtil.Serialize(response, true));
                 saveResult.IsSuccess = obj["Result"]["ResponseStatus"]["IsSuccess"].Value<bool>();
                 var successEntitys = obj["Result"]["ResponseStatus"]["SuccessEntitys"].Value<Newtonsoft.Json.Linq.JArray>();
                 if (!ListUtils.IsEmpty(successEntitys))
@@ -1050,10 +1050,10 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         /// </summary>
         /// <param name="ctx">上下文</param>
         /// <param name="actionArgs">自动下推服务参数</param>
-        /// <param name="successSubmiDataEntitys">提交操作的成功单据集合</param>
+        /// <param name="successSubmitDataEntitys">提交操作的成功单据集合</param>
         /// <param name="submitSuccIds">提交操作的成功的单据标识集合</param>
         /// <returns>审核操作结果</returns>
-        private IOperationResult DoAudit(Context ctx, AutoPushActionArgs actionArgs, List<DynamicObject> successSubmiDataEntitys, object[] submitSuccIds)
+        private IOperationResult DoAudit(Context ctx, AutoPushActionArgs actionArgs, List<DynamicObject> successSubmitDataEntitys, object[] submitSuccIds)
         {
             IOperationResult result = new OperationResult();
             //要审核的id列表
@@ -1069,20 +1069,20 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 tmpResult.IsSuccess = false;
                 foreach (string id in strArrIds)
                 {
-                    string billNumber = this.GetNumberById(successSubmiDataEntitys, id);
-                    string errtMsg;
+                    string billNumber = this.GetNumberById(successSubmitDataEntitys, id);
+                    string errMsg;
                     if (!billNumber.IsNullOrEmptyOrWhiteSpace())
                     {
-                        errtMsg = string.Format(Kingdee.BOS.Resource.ResManager.LoadKDString("单据编码为{0}已关联工作流实例，不支持通过智能流程进行传统审批", "00232031000037513", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]), billNumber);
+                        errMsg = string.Format(Kingdee.BOS.Resource.ResManager.LoadKDString("单据编码为{0}已关联工作流实例，不支持通过智能流程进行传统审批", "00232031000037513", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]), billNumber);
                     }
                     else
                     {
-                        errtMsg = string.Format(Kingdee.BOS.Resource.ResManager.LoadKDString("单据内码为{0}已关联工作流实例，不支持通过智能流程进行传统审批", "00232031000037580", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]), id);
+                        errMsg = string.Format(Kingdee.BOS.Resource.ResManager.LoadKDString("单据内码为{0}已关联工作流实例，不支持通过智能流程进行传统审批", "00232031000037580", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]), id);
                     }
                     tmpResult.OperateResult.Add(new OperateResult()
                     {
                         Name = billNumber.IsNullOrEmptyOrWhiteSpace() ? id : billNumber,
-                        Message = errtMsg,
+                        Message = errMsg,
                         MessageType = MessageType.Normal,
                         PKValue = id,
                         SuccessStatus = false

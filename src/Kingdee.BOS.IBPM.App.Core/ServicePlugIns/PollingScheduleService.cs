@@ -39,30 +39,30 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
                 DBUtils.Execute(ctx, sql);
                 return;
             }
-            var lstActId = lstPolling.Select(m => m["FACTIONID"].Object2String()).Distinct().ToList();
+            var lstActionId = lstPolling.Select(m => m["FACTIONID"].Object2String()).Distinct().ToList();
 
             // 查询节点数据服务
-            var lstActMode = GetActionModels(ctx, lstActId);
-            if (lstActMode.IsEmpty())
+            var lstActionModel = GetActionModels(ctx, lstActionId);
+            if (lstActionModel.IsEmpty())
             {
                 return;
             }
-            DoBusinessRulePolicy(ctx, lstPolling, lstActMode);
+            DoBusinessRulePolicy(ctx, lstPolling, lstActionModel);
         }
 
         // 查询节点数据服务
         private List<ActionModel> GetActionModels(Context ctx, List<string> lstActionIds)
         {
-            var lstActMode = ServiceHelper
+            var lstActionModel = ServiceHelper
                 .GetService<IViewService>()
                 .Load(ctx, lstActionIds.ToArray(),
                     ActionModel.ActionModelType)
                 .ToList()
                 .ConvertAll(m => new ActionModel(m));
 
-            if (!lstActMode.IsEmpty())
+            if (!lstActionModel.IsEmpty())
             {
-                return lstActMode;
+                return lstActionModel;
             }
             return new List<ActionModel>();
         }
@@ -76,8 +76,8 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
             {
                 var actInstId = row["FACTINSTID"].Object2String();
                 var actionId = row["FACTIONID"].Object2String();
-                var actInst = lstActionModel.FirstOrDefault(m => actionId == m.Id);
-                if (actInst == null || actInst.ActionEntry.Count == 0)
+                var actionModel = lstActionModel.FirstOrDefault(m => actionId == m.Id);
+                if (actionModel == null || actionModel.ActionEntry.Count == 0)
                 {
                     continue;
                 }
@@ -87,7 +87,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
                     continue;
                 }
                 var parameters = KDObjectConverter.DeserializeObject<PollingParameters>(strParams);
-                var form = ServiceHelper.GetService<IMetaDataService>().Load(ctx, actInst.FormId) as FormMetadata;
+                var form = ServiceHelper.GetService<IMetaDataService>().Load(ctx, actionModel.FormId) as FormMetadata;
                 var keyValue = row["FKEYVALUE"];
                 var lstBillObj = ServiceHelper.GetService<IViewService>()
                     .Load(ctx, new[] {keyValue}, form.BusinessInfo.GetDynamicObjectType());
@@ -95,7 +95,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
 
                 var option = CommonUtils.CreateOperateContext(parameters.Context, form.BusinessInfo, model,
                     parameters.ActionData, actInstId);
-                lstPolicy.Add(new BusinessRulePolicy(option, actInst));
+                lstPolicy.Add(new BusinessRulePolicy(option, actionModel));
             }
             var engine = new BusinessRulePolicyEngine(lstPolicy.ToArray());
             engine.Do();

@@ -37,7 +37,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
         internal static void WriteOperateLog(Context ctx, string formId, string keyValue,
             LocaleValue operateName, string description)
         {
-            LogObject loggObj = new LogObject()
+            LogObject logObj = new LogObject()
             {
                 ObjectTypeId = formId,
                 pkValue = keyValue,
@@ -47,7 +47,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
                 Description = description
             };
             ILogService logService = ServiceHelper.GetService<ILogService>();
-            logService.WriteLog(ctx, loggObj);
+            logService.WriteLog(ctx, logObj);
         }
     }
 }

@@ -131,12 +131,12 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
 
             try
             {
-                T type = Activator.CreateInstance<T>();
+                T asyncObj = Activator.CreateInstance<T>();
                 if (method != null)
                 {
                     method();
                 }
-                IAsyncService asyncService = type as IAsyncService;
+                IAsyncService asyncService = asyncObj as IAsyncService;
                 asyncService.Excute(ctx, dataInfo);
             }
             catch (Exception)

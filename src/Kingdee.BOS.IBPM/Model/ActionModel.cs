@@ -23,9 +23,7 @@ namespace Kingdee.BOS.IBPM.Model.Designer
     {
         发起后端服务任务 = 0,
         Immediate = 0,
-        Or = 0,
-        Polling = 1,
-        And = 1
+        Polling = 1
     }
 
     /// <summary>

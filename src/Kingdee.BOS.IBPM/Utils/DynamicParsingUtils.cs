@@ -14,7 +14,7 @@ namespace Kingdee.BOS.IBPM.Utils
         /// </summary>
         /// <param name="text">参数文本</param>
         /// <returns>运行时参数文本</returns>
-        public static string RevoleParameterText(string text)
+        public static string ResolveParameterText(string text)
         {
             if (string.IsNullOrEmpty(text))
             {
