@@ -55,7 +55,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 action.Description = template["Description"] as LocaleValue;
                 action.FormId = ObjectUtils.Object2String(template["FormId"]);
                 action.StartConditionId = ObjectUtils.Object2String(template["StartConditionId"]);
-                action.TriggerScene = ObjectUtils.Object2Int(template["TriggerScene"]) == 1 ? TriggerScene.Operation : TriggerScene.OperationNoCheck;
+                action.TriggerScene = ObjectUtils.Object2Int(template["TriggerScene"]) == (int)TriggerScene.Operation ? TriggerScene.Operation : TriggerScene.OperationNoCheck;
                 action.OperationCode = ObjectUtils.Object2String(template["OperationCode"]);
                 action.OperationName = template["OperationName"] as LocaleValue;
                 action.CreatorId = ctx.UserId;
@@ -81,7 +81,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 Description = template["Description"] as LocaleValue,
                 FormId = ObjectUtils.Object2String(template["FormId"]),
                 StartConditionId = ObjectUtils.Object2String(template["StartConditionId"]),
-                TriggerScene = ObjectUtils.Object2Int(template["TriggerScene"]) == 1 ? TriggerScene.Operation : TriggerScene.OperationNoCheck,
+                TriggerScene = ObjectUtils.Object2Int(template["TriggerScene"]) == (int)TriggerScene.Operation ? TriggerScene.Operation : TriggerScene.OperationNoCheck,
                 OperationCode = ObjectUtils.Object2String(template["OperationCode"]),
                 OperationName = template["OperationName"] as LocaleValue,
                 CreatorId = ctx.UserId,
@@ -115,7 +115,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
                 ServiceId = ObjectUtils.Object2String(templateEntry["ServiceId"]),
                 ServicePara = ObjectUtils.Object2String(templateEntry["ServicePara"]),
                 ServiceDescription = templateEntry["ServiceDescription"] as LocaleValue,
-                ExecutePolicy = ObjectUtils.Object2Int(templateEntry["ExecutePolicy"]) == 1 ? ExecutePolicy.Polling : ExecutePolicy.Immediate,
+                ExecutePolicy = ObjectUtils.Object2Int(templateEntry["ExecutePolicy"]) == (int)ExecutePolicy.Polling ? ExecutePolicy.Polling : ExecutePolicy.Immediate,
                 ErrorPolicy = (ErrorPolicy)ObjectUtils.Object2Int(templateEntry["ErrorPolicy"]),
                 ConditionType =ObjectUtils.Object2String(templateEntry["ConditionType"]),
                 ConditionId = ObjectUtils.Object2Int64(templateEntry["ConditionId"]),

@@ -112,9 +112,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
             DynamicObject data = OperateContextUtil.GetActionBillData(this.OperateContext);
             var context = new IBPMExpressionContext(ctx, businessInfo, ExpressionUtils.GetBOSDynamicRow(businessInfo, data));
             context.SetFunctionManage(VariableService.GetFunctionLib(ctx));
-            var result = ExpressionUtils.GetConditionResult(context, conditionId);
-
-            return result;
+            return ExpressionUtils.GetConditionResult(context, conditionId);
         }
 
         /// <summary>

@@ -40,8 +40,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
             var srcObj = OperateContextUtil.GetActionBillData(this.OperateContext);
             var cx = new IBPMExpressionContext(ctx, info, ExpressionUtils.GetBOSDynamicRow(info, srcObj));
             cx.SetFunctionManage(VariableService.GetFunctionLib(ctx));
-            var result = ExpressionUtils.GetConditionResult(cx, this.Action.ConditionId);
-            return result;
+            return ExpressionUtils.GetConditionResult(cx, this.Action.ConditionId);
         }
     }
 }

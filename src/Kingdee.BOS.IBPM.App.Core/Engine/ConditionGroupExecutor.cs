@@ -393,7 +393,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Engine
             {
                 if (objDic.ContainsKey(item.ConditionId))
                 {
-                    item.ConditionData = (DynamicObject)objDic[item.ConditionId];
+                    item.ConditionData = objDic[item.ConditionId];
                 }
             }
             return rows;

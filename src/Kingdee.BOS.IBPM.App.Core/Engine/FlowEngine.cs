@@ -94,9 +94,7 @@ public class FlowEngine
 		BusinessInfo businessInfo = (Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, procInst.FormId, true) as FormMetadata).BusinessInfo;
 		IViewService service = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>();
 		string key = businessInfo.Entrys[0].Key;
-		DynamicObject[] objs = service.Load(ctx, new string[1] { procInst.KeyValue }, businessInfo.GetDynamicObjectType());
-		ProcInstContext result = new ProcInstContext(ctx, businessInfo, process, procInst, new BOSDynamicRow(objs.FirstOrDefault(), key, businessInfo));
-		new VariableService();
-		return result;
+		DynamicObject[] objs = service.Load(ctx, new string[] { procInst.KeyValue }, businessInfo.GetDynamicObjectType());
+		return new ProcInstContext(ctx, businessInfo, process, procInst, new BOSDynamicRow(objs.FirstOrDefault(), key, businessInfo));
 	}
 }

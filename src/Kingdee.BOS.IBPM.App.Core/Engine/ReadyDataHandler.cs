@@ -22,7 +22,6 @@ internal class ReadyDataHandler : AbstractDataHandler
 	public override void Run(Context ctx, ActInstContext actInstCtx)
 	{
 		ActivityInstance actInst = actInstCtx.ActInst;
-		_ = actInstCtx.ProcInstContext.Process;
 		ExecuteAction(ctx, actInstCtx);
 		ProcInstService procInstService = new ProcInstService();
 		CreateNextActInst(ctx, actInstCtx);
@@ -37,7 +36,7 @@ internal class ReadyDataHandler : AbstractDataHandler
 	{
 		ActivityInstance actInst = actInstCtx.ActInst;
 		FlowElement process = actInstCtx.ProcInstContext.Process;
-		ServiceNodeElement serviceNodeElement = process.Nodes.FirstOrDefault((NodeElement m) => m.NodeId == actInst.ActivityId) as ServiceNodeElement;
+		ServiceNodeElement serviceNodeElement = process.Nodes.FirstOrDefault(m => m.NodeId == actInst.ActivityId) as ServiceNodeElement;
 		if (serviceNodeElement != null)
 		{
 			string actInstId = actInst.ActInstId;
@@ -46,7 +45,7 @@ internal class ReadyDataHandler : AbstractDataHandler
 			ActionModel actionModel = new ActionService().GetActionModel(ctx, actionId);
 			if (actionModel != null && actionModel.ActionEntry.Count != 0 && Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, actionModel.FormId, true) is FormMetadata formMetadata)
 			{
-				DynamicObject[] objs = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(ctx, new object[1] { keyValue }, formMetadata.BusinessInfo.GetDynamicObjectType());
+				DynamicObject[] objs = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(ctx, new object[] { keyValue }, formMetadata.BusinessInfo.GetDynamicObjectType());
 				DynamicObject srcData = (ListUtils.IsEmpty(objs) ? null : objs[0]);
 				ActionOperationData data = new ActionOperationData
 				{
@@ -54,11 +53,11 @@ internal class ReadyDataHandler : AbstractDataHandler
 					KeyValues = keyValue
 				};
 				Kingdee.BOS.Orm.OperateOption operateContext = CommonUtils.CreateOperateContext(ctx, formMetadata.BusinessInfo, srcData, data, actInstId);
-				BusinessRulePolicy[] actions = new BusinessRulePolicy[1]
+				BusinessRulePolicy[] actions = new BusinessRulePolicy[]
 				{
 					new BusinessRulePolicy(operateContext, actionModel)
 				};
-				new BusinessRulePolicyEngine(actions.ToArray()).Do();
+				new BusinessRulePolicyEngine(actions).Do();
 			}
 		}
 	}
@@ -68,12 +67,12 @@ internal class ReadyDataHandler : AbstractDataHandler
 		ActivityInstance actInst = actInstCtx.ActInst;
 		FlowElement process = actInstCtx.ProcInstContext.Process;
 		BusinessInfo businessInfo = actInstCtx.ProcInstContext.BusinessInfo;
-		NodeElement nodeElement = process.Nodes.FirstOrDefault((NodeElement m) => m.NodeId == actInst.ActivityId);
+		NodeElement nodeElement = process.Nodes.FirstOrDefault(m => m.NodeId == actInst.ActivityId);
 		if (nodeElement == null)
 		{
 			return;
 		}
-		List<LineElement> lines = process.Lines.Where((LineElement m) => m.SourceNodeId == actInst.ActivityId).ToList();
+		List<LineElement> lines = process.Lines.Where(m => m.SourceNodeId == actInst.ActivityId).ToList();
 		if (ListUtils.IsEmpty(lines))
 		{
 			return;

@@ -32,7 +32,7 @@ namespace Kingdee.BOS.IBPM.App.Core.FuncDefine
 		{
 			IMetaDataService metaDataService = ServiceHelper.GetService<IMetaDataService>();
 			//取到表单元数据
-			FormMetadata formMetadata = (FormMetadata)(object)metaDataService.Load(m_ctx, "SEC_USER"/*用户*/, true);
+			FormMetadata formMetadata = (FormMetadata)metaDataService.Load(m_ctx, "SEC_USER"/*用户*/, true);
 			//装载数据包
 			IViewService viewService = ServiceHelper.GetService<IViewService>();
 			var objs = viewService.Load(m_ctx, new object[] { userId }, formMetadata.BusinessInfo.GetDynamicObjectType());

@@ -162,7 +162,7 @@ public class RoleMemberWrapper : AbstractMemberWrapper
 		sb.Append(" WHERE A.FFORBIDSTATUS = 'A' ");
 		var parames = new List<SqlParam>();
 		parames.Add(new SqlParam("@FID", KDDbType.udt_inttable, memberList.Select(t => Convert.ToInt64(t.Id)).Distinct().ToArray()));
-		var datas = DBUtils.ExecuteDynamicObject(ctx, sb.ToString(), null, null, System.Data.CommandType.Text, parames.ToArray()).Select(t => ((object)t[0]).ToString()).ToArray();
+		var datas = DBUtils.ExecuteDynamicObject(ctx, sb.ToString(), null, null, System.Data.CommandType.Text, parames.ToArray()).Select(t => t[0].ToString()).ToArray();
 		List<IMember> missingMembers = memberList.Where(t => !datas.Contains(t.Id)).ToList();
 		foreach (var member in missingMembers)
 		{

@@ -102,8 +102,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ParticipantMember
                 throw new ArgumentNullException("members", ResManager.LoadKDString("参与为空，或集合为0", "002525030016330", SubSystemType.BOS));
             }
             var memberIds = GetMemberIdWarppers(members);
-            var postIds = GetPostsByUserId(ctx, memberIds);
-            return postIds;
+            return GetPostsByUserId(ctx, memberIds);
         }
 
         /// <summary>

@@ -90,8 +90,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ParticipantMember
         /// <returns></returns>
         public override List<string> CheckMember(Context ctx, IEnumerable<IMember> memberList)
         {
-            var execption = new List<string>();
-            return execption;
+            return new List<string>();
         }
 
         /// <summary>
@@ -103,7 +102,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ParticipantMember
         {
             //加载人员包装类
             var service = ServiceHelper.GetService<IViewService>();
-            var varMemberObjs = service.LoadFromCache(ctx, "WFBillConst.VariableMember", (List<SelectorItemInfo>)null, (OQLFilter)null);
+            var varMemberObjs = service.LoadFromCache(ctx, "WFBillConst.VariableMember", null, null);
             VariableMemberHelper helper = new VariableMemberHelper();
             helper.InitVariableInfo(varMemberObjs);
             return helper;

@@ -87,8 +87,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
                 ActivityInstance.ActivityInstanceType);
             if (!lstView.IsEmpty())
             {
-                var instance = new ActivityInstance(lstView[0]);
-                return instance;
+                return new ActivityInstance(lstView[0]);
             }
             return null;
         }

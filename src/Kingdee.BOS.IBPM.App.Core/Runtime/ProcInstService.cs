@@ -120,8 +120,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
                 ProcessInstance.ProcessInstanceType);
             if (!lstView.IsEmpty())
             {
-                var instance = new ProcessInstance(lstView[0]);
-                return instance;
+                return new ProcessInstance(lstView[0]);
             }
             return null;
         }

@@ -78,8 +78,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 paras = new Dictionary<string, object>();
             }
 
-            var result = InvokeOperation(this.BOSContext, bizInfo, billData, operationCode, paras);
-            return result;
+            return InvokeOperation(this.BOSContext, bizInfo, billData, operationCode, paras);
         }
 
         private ExecuteJobResult InvokeOperation(Context ctx, BusinessInfo bizInfo,

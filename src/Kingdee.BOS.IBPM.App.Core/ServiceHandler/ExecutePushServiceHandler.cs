@@ -154,7 +154,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             bool flag = false;
             foreach (FilterRow filterRow in filter.FilterRows)
             {
-                flag = ((int)filterRow.FilterField.FieldType == 58 || (int)filterRow.FilterField.FieldType == 189 || (int)filterRow.FilterField.FieldType == 61);
+                flag = (filterRow.FilterField.FieldType == 58 || filterRow.FilterField.FieldType == 189 || filterRow.FilterField.FieldType == 61);
                 if (flag)
                 {
                     break;
@@ -294,7 +294,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
 
             IOperationResult result = new OperationResult();
             result.IsSuccess = true;
-            if (dic.Any<KeyValuePair<string, string>>(i => "Z".EqualsIgnoreCase(i.Value)))
+            if (dic.Any(i => "Z".EqualsIgnoreCase(i.Value)))
             {
                 OperateOption saveOption = OperateOption.Create();
                 OperateOptionUtils.SetIgnoreWarning(saveOption, true); // 忽略警告
@@ -681,7 +681,6 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         /// <returns></returns>
         private string GetBillTypeEnumListWithPolicy(ConvertRuleElement rule, BillTypeField targetBillTypeField, BillTypeMapPolicyElement billTypeMapPolicy, string srcBillTypeId)
         {
-            new List<EnumItem>();
             string resultId = string.Empty;
 
             List<BillTypeMapElement> mapElements = new List<BillTypeMapElement>();
@@ -819,7 +818,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             IOrganizationService organizationService = Kingdee.BOS.App.ServiceHelper.GetService<IOrganizationService>();
             long[] orgIds = organizationService.GetOrgIdsByFuncId(ctx, strOrgFunIds);
 
-            return orgIds.ToList<long>();
+            return orgIds.ToList();
         }
 
         /// <summary>
@@ -1090,7 +1089,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 }
                 result.MergeResult(tmpResult);
 
-                ids.AddRange(submitSuccIds.Where<object>(id => !strArrIds.Contains<string>(id.ToString())));
+                ids.AddRange(submitSuccIds.Where(id => !strArrIds.Contains(id.ToString())));
                 if (ListUtils.IsEmpty(ids))
                 {
                     return result;

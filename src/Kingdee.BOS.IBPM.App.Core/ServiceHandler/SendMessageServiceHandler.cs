@@ -14,8 +14,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         /// </summary>
         public override ExecuteJobResult Execute()
         {
-            ExecuteJobResult result = SendMessage();
-            return result;
+            return SendMessage();
         }
 
         /// <summary>
@@ -33,8 +32,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             }
 
             MessageService messageService = new MessageService(BOSContext, JobContext);
-            result = messageService.SendMessage(messageDefId);
-            return result;
+            return messageService.SendMessage(messageDefId);
         }
     }
 }

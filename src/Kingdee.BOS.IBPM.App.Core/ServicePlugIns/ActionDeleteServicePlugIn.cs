@@ -68,7 +68,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServicePlugIns
                 foreach (DynamicObject execution in executions)
                 {
                     // 执行策略为轮询
-                    if (ObjectUtils.Object2Int(execution["ExecutePolicy"], 0) == 1)
+                    if (ObjectUtils.Object2Int(execution["ExecutePolicy"], 0) == (int)Kingdee.BOS.IBPM.Model.Designer.ExecutePolicy.Polling)
                     {
                         // 结束条件必须存在
                         if (!DynamicObjectUtils.Contains(execution, "CompleteCondition_Id"))

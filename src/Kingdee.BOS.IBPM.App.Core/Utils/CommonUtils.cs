@@ -50,7 +50,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
             LayoutInfo layoutInfo = formMetadata.GetLayoutInfo();
             foreach (SelectField field in queryInfo.SelectFields)
             {
-                if (((int)field.Visible & 1) != 1)
+                if ((field.Visible & 1) != 1)
                     continue;
                 var fieldKey = StringUtils.GetString(field.Key, 1, ".");
                 //找时候显示：CommonFilter管理

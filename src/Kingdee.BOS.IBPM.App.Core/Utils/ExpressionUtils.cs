@@ -107,8 +107,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
             //解析表达式
             CustomizeLogicParse clp = new CustomizeLogicParse(customizeConditionRows);
             //解析出合法的条件表达式
-            string express = clp.ParseExpression();
-            return express;
+            return clp.ParseExpression();
         }
 
         internal static void WriteLog(string subSystem, string msg, Exception ex = null)

@@ -47,8 +47,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
                 ServiceType = typeof(StartProcAsyncService).AssemblyQualifiedName,
                 DataInfo = args
             };
-            var mqStore = GetMqStore(ctx, string.Empty, executedTime, msg);
-            return mqStore;
+            return GetMqStore(ctx, string.Empty, executedTime, msg);
         }
 
         /// <summary>
@@ -63,8 +62,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Utils
                 ServiceType = typeof(StartProcAsyncService).AssemblyQualifiedName,
                 DataInfo = args
             };
-            var mqStore = GetMqStore(ctx, actInstId, executedTime, msg);
-            return mqStore;
+            return GetMqStore(ctx, actInstId, executedTime, msg);
         }
 
         /// <summary>

@@ -37,9 +37,8 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 
 		internal List<UserMember> Wrapper(Context ctx, IEnumerable<IMember> memberList)
 		{
-			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = new Dictionary<string, IGrouping<string, IMember>>();
-			memberTypeGroups = (from p in memberList
-								group p by p.MemberTypeId()).ToDictionary((IGrouping<string, IMember> p) => p.Key);
+			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = (from p in memberList
+								group p by p.MemberTypeId()).ToDictionary(p => p.Key);
 			List<UserMember> userList = new List<UserMember>();
 			foreach (KeyValuePair<string, IGrouping<string, IMember>> item in memberTypeGroups)
 			{
@@ -53,11 +52,11 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 					bool hasExist = false;
 					if (user.PostId == 0)
 					{
-						hasExist = userList.Any((UserMember added) => added.Id == user.Id && added.ParticipantType == user.ParticipantType);
+						hasExist = userList.Any(added => added.Id == user.Id && added.ParticipantType == user.ParticipantType);
 					}
 					else
 					{
-						hasExist = userList.Any((UserMember added) => added.Id == user.Id && added.ParticipantType == user.ParticipantType && added.PostId == user.PostId);
+						hasExist = userList.Any(added => added.Id == user.Id && added.ParticipantType == user.ParticipantType && added.PostId == user.PostId);
 					}
 					if (!hasExist)
 					{
@@ -79,11 +78,11 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 				bool hasExist = false;
 				if (user.PostId == 0)
 				{
-					hasExist = userList.Any((UserMember item) => item.Id == user.Id);
+					hasExist = userList.Any(item => item.Id == user.Id);
 				}
 				else
 				{
-					hasExist = userList.Any((UserMember item) => item.Id == user.Id && item.PostId == user.PostId);
+					hasExist = userList.Any(item => item.Id == user.Id && item.PostId == user.PostId);
 				}
 				if (!hasExist)
 				{
@@ -95,9 +94,8 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 
 		internal List<IMember> GetValidMember(Context ctx, IEnumerable<IMember> memberList)
 		{
-			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = new Dictionary<string, IGrouping<string, IMember>>();
-			memberTypeGroups = (from p in memberList
-								group p by p.MemberTypeId()).ToDictionary((IGrouping<string, IMember> p) => p.Key);
+			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = (from p in memberList
+								group p by p.MemberTypeId()).ToDictionary(p => p.Key);
 			List<IMember> memberValidList = new List<IMember>();
 			foreach (KeyValuePair<string, IGrouping<string, IMember>> item in memberTypeGroups)
 			{
@@ -115,9 +113,8 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 
 		internal List<string> CheckMemberValidation(Context ctx, IEnumerable<IMember> memberList, string objectTypeId)
 		{
-			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = new Dictionary<string, IGrouping<string, IMember>>();
-			memberTypeGroups = (from p in memberList
-								group p by p.MemberTypeId()).ToDictionary((IGrouping<string, IMember> p) => p.Key);
+			Dictionary<string, IGrouping<string, IMember>> memberTypeGroups = (from p in memberList
+								group p by p.MemberTypeId()).ToDictionary(p => p.Key);
 			List<string> checkInfoList = new List<string>();
 			foreach (KeyValuePair<string, IGrouping<string, IMember>> item in memberTypeGroups)
 			{
@@ -136,7 +133,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Runtime
 			{
 				throw new IBPMException(string.Format(ResManager.LoadKDString("类“{0}”不存在。", "002525030016336", SubSystemType.WF), wrapperClassName));
 			}
-			return (Activator.CreateInstance(wrapperType) as IMemberWrapper);
+			return Activator.CreateInstance(wrapperType) as IMemberWrapper;
 		}
 
 		internal static Dictionary<string, string> GetParticipantType(Context ctx)
