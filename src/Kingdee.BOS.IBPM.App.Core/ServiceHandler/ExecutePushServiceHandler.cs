@@ -988,7 +988,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
         /// <returns>操作结果OperateResult</returns>
         private IOperationResult DoSubmitByApi(Context ctx, string formId, object[] ids)
         {
-            IOperationResult saveResult = new OperationResult();
+            IOperationResult submitResult = new OperationResult();
             var data = $"{{\"ids\": \"{string.Join(",", ids.ToArray())}\"}}";
             try
             {
@@ -996,7 +996,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                 var respMsg = JsonUtil.Serialize(response, true);
                 LoggerWithContext.Info(ctx, "BOS.IPBM.PushService.Submit", $"reqData:{data}；respData:{respMsg}");
                 var obj = Newtonsoft.Json.Linq.JObject.Parse(JsonUtil.Serialize(response, true));
-                saveResult.IsSuccess = obj["Result"]["ResponseStatus"]["IsSuccess"].Value<bool>();
+                submitResult.IsSuccess = obj["Result"]["ResponseStatus"]["IsSuccess"].Value<bool>();
                 var successEntitys = obj["Result"]["ResponseStatus"]["SuccessEntitys"].Value<Newtonsoft.Json.Linq.JArray>();
                 if (!ListUtils.IsEmpty(successEntitys))
                 {
@@ -1009,18 +1009,18 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                         dynamicObject["Number"] = item["Number"];
                         dyCollection.Add(dynamicObject);
                     }
-                    saveResult.SuccessDataEnity = dyCollection;
+                    submitResult.SuccessDataEnity = dyCollection;
                 }
 
                 // 如果提交未成功，合并提交后的错误消息
-                if (!saveResult.IsSuccess)
+                if (!submitResult.IsSuccess)
                 {
                     var errors = obj["Result"]["ResponseStatus"]["Errors"].Value<Newtonsoft.Json.Linq.JArray>();
                     if (!ListUtils.IsEmpty(errors))
                     {
                         foreach (var item in errors)
                         {
-                            saveResult.OperateResult.Add(new OperateResult()
+                            submitResult.OperateResult.Add(new OperateResult()
                             {
                                 MessageType = MessageType.Normal,
                                 Message = $"{item["Message"]}"
@@ -1029,18 +1029,18 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
                     }
                 }
 
-                return saveResult;
+                return submitResult;
             }
             catch (Exception ex)
             {
                 LoggerWithContext.Error(ctx, "BOS.IBPM.ExecutePushServiceHandler.SubmitData", $"WebApiServiceCall.Submit error,formId:{formId}, ids:{string.Join(",", ids)}", ex);
-                saveResult.IsSuccess = false;
-                saveResult.OperateResult.Add(new OperateResult()
+                submitResult.IsSuccess = false;
+                submitResult.OperateResult.Add(new OperateResult()
                 {
                     MessageType = MessageType.Normal,
                     Message = ex.Message
                 });
-                return saveResult;
+                return submitResult;
             }
         }
 
