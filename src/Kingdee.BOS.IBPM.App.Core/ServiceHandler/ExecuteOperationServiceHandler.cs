@@ -94,27 +94,15 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             operOption.SetVariableValue("IgnoreExecuteIBPM", true);
             var result = service.InvokeService(ctx, operationCode, bizInfo, new DynamicObject[] { billData }, operOption);
 
-            var operationMessage = this.GetOperationResultMessage(result);
-            if (result != null)
-            {
-                if (!ListUtils.IsEmpty(result.SuccessDataEnity) || result.IsSuccess)
-                {
-                    return new ExecuteJobResult
-                    {
-                        IsSuccess = true,
-                        Message = operationMessage
-                    };
-                }
-            }
-
+            bool isSuccess = result != null && (!ListUtils.IsEmpty(result.SuccessDataEnity) || result.IsSuccess);
             return new ExecuteJobResult
             {
-                IsSuccess = false,
-                Message = operationMessage
+                IsSuccess = isSuccess,
+                Message = this.GetOperationResultMessage(result, isSuccess)
             };
         }
 
-        private string GetOperationResultMessage(IOperationResult result)
+        private string GetOperationResultMessage(IOperationResult result, bool isSuccess)
         {
             var strError = new StringBuilder();
             var strSuccess = new StringBuilder();
@@ -149,7 +137,7 @@ namespace Kingdee.BOS.IBPM.App.Core.ServiceHandler
             {
                 return errorMsg;
             }
-            else if (result == null || (!result.IsSuccess && ListUtils.IsEmpty(result.SuccessDataEnity)))
+            else if (!isSuccess)
             {
                 return ResManager.LoadKDString("自动执行操作失败", "002534030016988", SubSystemType.BOS);
             }
