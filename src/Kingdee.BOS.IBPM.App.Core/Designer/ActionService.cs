@@ -49,18 +49,7 @@ namespace Kingdee.BOS.IBPM.App.Core.Designer
             List<ActionModel> actions = new List<ActionModel>();
             foreach (DynamicObject template in templates)
             {
-                ActionModel action = CreateFromTemplate(ctx, template);
-                action.Number = ObjectUtils.Object2String(template["Number"]);
-                action.Name = template["Name"] as LocaleValue;
-                action.Description = template["Description"] as LocaleValue;
-                action.FormId = ObjectUtils.Object2String(template["FormId"]);
-                action.StartConditionId = ObjectUtils.Object2String(template["StartConditionId"]);
-                action.TriggerScene = ObjectUtils.Object2Int(template["TriggerScene"]) == (int)TriggerScene.Operation ? TriggerScene.Operation : TriggerScene.OperationNoCheck;
-                action.OperationCode = ObjectUtils.Object2String(template["OperationCode"]);
-                action.OperationName = template["OperationName"] as LocaleValue;
-                action.CreatorId = ctx.UserId;
-                action.ModifierId = ctx.UserId;
-                actions.Add(action);
+                actions.Add(CreateFromTemplate(ctx, template));
             }
             ServiceHelper.GetService<ISaveService>().Save(ctx, actions.Select(m => m.DataEntity).ToArray());
             CacheUtil.ClearCache(ctx.GetAreaCacheKey(), "IBPM");
